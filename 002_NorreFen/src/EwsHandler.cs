@@ -105,9 +105,9 @@ namespace NorreFen
             {
                 string serviceUser, serviceDomain;
                 extractUsername(serviceAccount, out serviceDomain, out serviceUser);
-                // Exchange2013 authentication takes the user@domain form; every other type passes
-                // user and domain separately.
-                if (auth == EwsManager.eAuthType.Exchange2013)
+                // DirectAuth takes the user@domain form; every other type passes user and domain
+                // separately.
+                if (auth == EwsManager.eAuthType.DirectAuth)
                 {
                     m_service.Credentials = new WebCredentials(serviceUser + "@" + serviceDomain, servicePassword);
                 }

@@ -5,7 +5,7 @@ namespace NorreFen
     /// <summary>
     /// Event listener
     /// </summary>
-    public class TraceListener
+    public class TraceListener : Microsoft.Exchange.WebServices.Data.ITraceListener
     {
         /// <summary>
         /// The event delegate that is called by the trace method.
