@@ -19,7 +19,8 @@ namespace Tests
         static Recorder()
         {
             Environment.SetEnvironmentVariable("EWS_MAILBOXES", "svc@contoso.com,alice@contoso.com,bob@contoso.com,carol@contoso.com," +
-                "dave@contoso.com,erin@contoso.com,frank@contoso.com,gina@contoso.com,hal@contoso.com,ivy@contoso.com,gone@contoso.com");
+                "dave@contoso.com,erin@contoso.com,frank@contoso.com,gina@contoso.com,hal@contoso.com,ivy@contoso.com,gone@contoso.com," +
+                "kim@contoso.com,leo@contoso.com,max@contoso.com,ned@contoso.com,oli@contoso.com,pam@contoso.com");
         }
 
         public void Add(string line) { lock (m_lines) m_lines.Add(line); }

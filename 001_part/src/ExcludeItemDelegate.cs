@@ -1,0 +1,25 @@
+unsafe class ExcludeItemDelegate
+{
+    private unsafe EwsProxy* m_proxy;
+
+    public unsafe ExcludeItemDelegate(EwsProxy* proxy)
+    {
+        m_proxy = proxy;
+    }
+
+    public void reset()
+    {
+        // After reset, excludeDlg does nothing.
+        m_proxy = null;
+    }
+
+    public unsafe void excludeDlg(string username, string exchangeId)
+    {
+        // Copy the field to a local first, so the null check and the call use the same pointer.
+        EwsProxy* proxy_ptr = m_proxy;
+        if (proxy_ptr != null)
+        {
+            Module1.jd(proxy_ptr, username, exchangeId);
+        }
+    }
+}
