@@ -15,6 +15,8 @@ namespace Tests
         public const string Domain = "contoso.com";
         public const string EwsUrl = "https://mail.contoso.com/EWS/Exchange.asmx";
         private readonly List<string> m_lines = new List<string>();
+        private readonly List<DateTime> m_times = new List<DateTime>();
+        private readonly List<GraphManager> m_graphs = new List<GraphManager>();
 
         static Recorder()
         {
@@ -23,8 +25,10 @@ namespace Tests
                 "kim@contoso.com,leo@contoso.com,max@contoso.com,ned@contoso.com,oli@contoso.com,pam@contoso.com");
         }
 
-        public void Add(string line) { lock (m_lines) m_lines.Add(line); }
-        public void Clear() { lock (m_lines) m_lines.Clear(); }
+        public void Add(string line) { lock (m_lines) { m_lines.Add(line); m_times.Add(DateTime.UtcNow); } }
+        public void Clear() { lock (m_lines) { m_lines.Clear(); m_times.Clear(); } }
+        /// <summary>When the first line starting with the prefix came.</summary>
+        public DateTime When(string prefix) { lock (m_lines) return m_times[m_lines.FindIndex(l => l.StartsWith(prefix, StringComparison.Ordinal))]; }
         public List<string> Lines { get { lock (m_lines) return m_lines.ToList(); } }
 
         public TraceListener Trace() { return new TraceListener((type, message) => Add("trace|" + type + "|" + message)); }
@@ -33,6 +37,7 @@ namespace Tests
         public void Deleted(string username, string id) { Add(string.Join("|", "del", username, id)); }
         public void Excluded(string username, string id) { Add(string.Join("|", "excl", username, id)); }
         public void Lost(string message) { Add("lost|" + message); }
+        public void Validated(string username) { Add("valid|" + username); }
 
         /// <summary>The first line starting with the prefix, waiting up to the timeout.</summary>
         public string WaitFor(string prefix, int timeoutMs = 5000)
@@ -50,6 +55,20 @@ namespace Tests
         public EwsManager Ews(string discoverUrl = EwsUrl, string account = "CONTOSO\\svc")
         {
             return new EwsManager(Trace(), New, Deleted, Modified, Excluded, Lost, false, Domain, account, "secret", "", "", "", discoverUrl, 0);
+        }
+
+        /// <summary>A GraphManager on the cloud stand-in.</summary>
+        public GraphManager Graph(int logLevel = 0, string secret = Cloud.Secret, bool isOnline = true, string appId = Cloud.AppId)
+        {
+            var manager = new GraphManager(Trace(), New, Deleted, Modified, Excluded, Lost, Validated, isOnline, Domain, "", "", appId, Cloud.Tenant, secret, "", logLevel);
+            lock (m_graphs) m_graphs.Add(manager);
+            return manager;
+        }
+
+        /// <summary>Stops the pollers of the GraphManagers made here.</summary>
+        public void StopGraphs()
+        {
+            lock (m_graphs) m_graphs.ForEach(g => g.unsubscribeAllUsers());
         }
 
         /// <summary>A service of the test's own, acting as the mailbox's owner.</summary>

@@ -1098,7 +1098,8 @@ namespace NorreFen
         }
 
         /// <summary>
-        /// Returns false only on a 404. Any other failure throws.
+        /// Returns false only on a 404 for the message. Any other failure, a missing mailbox
+        /// included, throws.
         /// </summary>
         private bool TryGetIsReadByGraphId(string email, string graphId, out bool isRead)
         {
@@ -1106,8 +1107,8 @@ namespace NorreFen
             string url = GraphBase + "/users/" + Esc(email) + "/messages/" + Esc(graphId) + "?$select=id,isRead";
             GraphResponse resp = SendAsync(HttpMethod.Get, url, null, immutableId: true).GetAwaiter().GetResult();
             // A 404 is checked before EnsureSuccess so a missing message counts as deleted and
-            // does not throw an exception.
-            if (resp.StatusCode == 404) return false;
+            // does not throw an exception; a missing mailbox goes on to EnsureSuccess.
+            if (resp.StatusCode == 404 && !IsNonExistentMailbox(new GraphApiException(404, (string)resp.Json.SelectToken("error.code"), ""))) return false;
             EnsureSuccess(resp, "getIsRead id=" + graphId);
             isRead = resp.Json["isRead"] != null && (bool)resp.Json["isRead"];
             return true;
