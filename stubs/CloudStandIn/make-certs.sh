@@ -6,7 +6,8 @@ cd "$(dirname "$0")"
 mkdir -p certs
 cd certs
 if [ ! -f server.pfx ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Cloud stand-in CA" \
+  # A name of its own: Mono's trust store keeps one CA for each name.
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Cloud stand-in CA $(date +%s%N)" \
     -keyout ca.key -out ca.crt 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -subj "/CN=graph.microsoft.com" -keyout server.key -out server.csr 2>/dev/null
   printf 'subjectAltName=DNS:login.microsoftonline.com,DNS:graph.microsoft.com,DNS:outlook.office365.com\nextendedKeyUsage=serverAuth\n' > server.ext
