@@ -56,16 +56,6 @@ namespace Tests
             return line.Split('|')[5];
         }
 
-        private static void Deliver(string user)
-        {
-            var mail = new EmailMessage(Recorder.Owner(user));
-            mail.ToRecipients.Add(user + "@" + Recorder.Domain);
-            mail.SetExtendedProperty(EwsManager.getVmIdDef(), "v");
-            mail.SetExtendedProperty(EwsManager.getMxSysIdDef(), "m");
-            mail.SetExtendedProperty(EwsManager.getUserIdDef(), "u");
-            mail.Send();
-        }
-
         [Fact]
         public void HuCreatesTheBridgeAndHvDestroysIt()
         {
@@ -73,7 +63,7 @@ namespace Tests
             Module1.hw(m_bridge, S("kim"), S(Recorder.Domain));
             Module1.hv(m_bridge);
             m_bridge->m_proxy = null;
-            Deliver("kim");
+            Recorder.Deliver("kim");
             Assert.Null(m_events.WaitFor("new|", 1000));
         }
 
@@ -134,13 +124,13 @@ namespace Tests
             Module1.id(m_bridge, 1);
             Module1.hx(m_bridge, S("pam"), S(Recorder.Domain));
             Assert.Contains(m_events.Lines, l => l.StartsWith("log|Logic: unsubscribeUser pam"));
-            Deliver("kim");
+            Recorder.Deliver("kim");
             Assert.Contains(m_events.Lines, l => l.StartsWith("log|EwsRequest: "));
             Assert.NotNull(m_events.WaitFor("new|m|v|u|kim|"));
             Module1.hy(m_bridge);
             m_events.Clear();
-            Deliver("pam");
-            Deliver("kim");
+            Recorder.Deliver("pam");
+            Recorder.Deliver("kim");
             Assert.Null(m_events.WaitFor("new|", 1000));
         }
     }

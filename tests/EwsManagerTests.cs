@@ -133,20 +133,10 @@ namespace Tests
             manager.subscribeUser("ivy", Recorder.Domain, EwsManager.eAuthType.DirectAuth);
             manager.subscribeUser("bob", Recorder.Domain, EwsManager.eAuthType.DirectAuth);
             manager.unsubscribeUser("ivy");
-            Send("ivy");
+            Recorder.Deliver("ivy");
             manager.unsubscribeAllUsers();
-            Send("bob");
+            Recorder.Deliver("bob");
             Assert.Null(m_events.WaitFor("new|", 1000));
-        }
-
-        private static void Send(string user)
-        {
-            var mail = new EmailMessage(Recorder.Owner(user)) { Subject = "Voicemail" };
-            mail.ToRecipients.Add(user + "@" + Recorder.Domain);
-            mail.SetExtendedProperty(EwsManager.getVmIdDef(), "v");
-            mail.SetExtendedProperty(EwsManager.getMxSysIdDef(), "m");
-            mail.SetExtendedProperty(EwsManager.getUserIdDef(), "u");
-            mail.Send();
         }
 
         [Fact]

@@ -81,6 +81,17 @@ namespace Tests
             };
         }
 
+        /// <summary>Sends the user, as the user, a message with the three extended properties.</summary>
+        public static void Deliver(string user)
+        {
+            var mail = new EmailMessage(Owner(user));
+            mail.ToRecipients.Add(user + "@" + Domain);
+            mail.SetExtendedProperty(EwsManager.getVmIdDef(), "v");
+            mail.SetExtendedProperty(EwsManager.getMxSysIdDef(), "m");
+            mail.SetExtendedProperty(EwsManager.getUserIdDef(), "u");
+            mail.Send();
+        }
+
         public static string TempFile(string name, string text)
         {
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), name);

@@ -32,14 +32,11 @@ namespace Microsoft.Exchange.WebServices.Autodiscover
         public GetUserSettingsResponse GetUserSettings(string userSmtpAddress, params UserSettingName[] userSettingNames)
         {
             var response = new GetUserSettingsResponse();
-            lock (ExchangeStandIn.Lock)
+            if (!ExchangeStandIn.Holds(userSmtpAddress))
             {
-                if (ExchangeStandIn.Find(userSmtpAddress) == null)
-                {
-                    response.ErrorCode = AutodiscoverErrorCode.InvalidUser;
-                    response.ErrorMessage = "Invalid user: '" + userSmtpAddress + "'";
-                    return response;
-                }
+                response.ErrorCode = AutodiscoverErrorCode.InvalidUser;
+                response.ErrorMessage = "Invalid user: '" + userSmtpAddress + "'";
+                return response;
             }
             response.Settings[UserSettingName.ExternalEwsUrl] = ExchangeStandIn.EwsUrl(userSmtpAddress);
             return response;

@@ -97,12 +97,9 @@ namespace Microsoft.Exchange.WebServices.Data
 
         public void AutodiscoverUrl(string emailAddress, AutodiscoverRedirectionUrlValidationCallback validateRedirectionUrlCallback)
         {
-            lock (ExchangeStandIn.Lock)
+            if (!ExchangeStandIn.Holds(emailAddress))
             {
-                if (ExchangeStandIn.Find(emailAddress) == null)
-                {
-                    throw new AutodiscoverLocalException("The Autodiscover service couldn't be located.");
-                }
+                throw new AutodiscoverLocalException("The Autodiscover service couldn't be located.");
             }
             Url = new Uri(ExchangeStandIn.EwsUrl(emailAddress));
         }

@@ -32,6 +32,11 @@ namespace Microsoft.Exchange.WebServices.Data
             }
         }
 
+        internal static bool Holds(string address)
+        {
+            lock (Lock) return Find(address) != null;
+        }
+
         internal static Mailbox Find(string address)
         {
             string listed = Environment.GetEnvironmentVariable("EWS_MAILBOXES") ?? "";
