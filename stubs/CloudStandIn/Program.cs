@@ -153,7 +153,7 @@ namespace CloudStandIn
             string target = first[1];
             if (target.StartsWith("http", StringComparison.OrdinalIgnoreCase)) target = new Uri(target).PathAndQuery;
             string value;
-            request.Url = "https://" + (request.Headers.TryGetValue("Host", out value) && host != "127.0.0.1" ? value : host) + target;
+            request.Url = (host == "127.0.0.1" ? "http://" : "https://") + (request.Headers.TryGetValue("Host", out value) ? value : host) + target;
             int q = target.IndexOf('?');
             request.Path = Uri.UnescapeDataString(q < 0 ? target : target.Substring(0, q));
             if (q >= 0)
