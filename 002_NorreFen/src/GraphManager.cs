@@ -1018,11 +1018,12 @@ namespace NorreFen
                             continue;
                         }
                         // An id already in KnownIds is reported as modified, and an unknown one as
-                        // new. Adding the id before the lookup means a later page of the same
-                        // round reports a repeat as modified rather than new again.
+                        // new. Adding the id once its message is handled means a later page of the
+                        // same round reports a repeat as modified rather than new again, while a
+                        // failed lookup leaves it unknown, so the retried round reports it as new.
                         bool isNew = !state.KnownIds.Contains(id);
-                        state.KnownIds.Add(id);
                         await HandleChangedMessageAsync(state, id, isNew, it).ConfigureAwait(false);
+                        state.KnownIds.Add(id);
                     }
                 }
                 nextUrl = (string)resp.Json["@odata.nextLink"];
