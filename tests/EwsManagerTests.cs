@@ -3,6 +3,8 @@ using System.Collections;
 using System.Diagnostics;
 using System.Linq;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Exchange.WebServices.Data;
 using NorreFen;
 using Xunit;
@@ -27,6 +29,8 @@ namespace Tests
         public void ConnectsWithADiscoverUrlAndThroughAutodiscover()
         {
             m_events.Ews().subscribeUser("alice", Recorder.Domain, EwsManager.eAuthType.DirectAuth);
+            // Exchange Online's endpoint does not know the server's mailboxes, so the root service
+            // falls back to the server's own autodiscover, which needs the service's credentials.
             EwsManager discovered = m_events.Ews("");
             discovered.subscribeUser("bob", Recorder.Domain, EwsManager.eAuthType.DirectAuth);
             Assert.Equal(0, discovered.getMailsCount("bob"));
@@ -44,6 +48,21 @@ namespace Tests
             var error = Assert.Throws<ServiceResponseException>(() => manager.subscribeUser("nobody", Recorder.Domain, EwsManager.eAuthType.DirectAuth));
             Assert.Equal(ServiceError.ErrorNonExistentMailbox, error.ErrorCode);
             Assert.True(watch.ElapsedMilliseconds < 2500, "no retry pause for a missing mailbox");
+        }
+
+        [Fact]
+        public void SubscribeAddsTheUserUnderTheLockThatTheOtherCallsHold()
+        {
+            EwsManager manager = m_events.Ews();
+            var held = new ManualResetEventSlim();
+            var release = new ManualResetEventSlim();
+            new Thread(() => { manager.setLock(); held.Set(); release.Wait(); manager.setUnlock(); }).Start();
+            held.Wait();
+            Task subscribing = Task.Run(() => manager.subscribeUser("ivy", Recorder.Domain, EwsManager.eAuthType.DirectAuth));
+            Assert.False(subscribing.Wait(1000), "subscribeUser waits while another call holds the lock");
+            release.Set();
+            subscribing.Wait();
+            manager.getMailsCount("ivy");
         }
 
         [Fact]
@@ -107,6 +126,23 @@ namespace Tests
         }
 
         [Fact]
+        public void ANotificationThatFailsDoesNotSkipTheRestOfItsBatch()
+        {
+            EwsManager manager = m_events.Ews();
+            manager.subscribeUser("hal", Recorder.Domain, EwsManager.eAuthType.DirectAuth);
+            // While the test holds the lock, the first event waits in OnEvent, and the next ones
+            // gather into one batch: a new mail, and its move before it could be read.
+            Assert.True(manager.setLock());
+            manager.addItem("mx-a", "vm-batch-a", "u", "hal", Recorder.Domain, "5551234", Recorder.TempFile("vm.wav", "RIFF"), 1);
+            Assert.NotNull(m_events.WaitFor("trace|Logic|OnEvent received: NewMail"));
+            manager.addItem("mx-b", "vm-batch-b", "u", "hal", Recorder.Domain, "5551234", Recorder.TempFile("vm.wav", "RIFF"), 1);
+            string moved = Assert.Throws<ItemExistsException>(() => manager.checkItemExists("hal", "vm-batch-b")).exchangeId;
+            manager.deleteItem("hal", moved);
+            manager.setUnlock();
+            Assert.NotNull(m_events.WaitFor("del|hal|" + moved));
+        }
+
+        [Fact]
         public void ProcessChangesReportsChangedAndMissingItemsAndSkipsEmptyIds()
         {
             EwsManager manager = m_events.Ews();
@@ -166,9 +202,12 @@ namespace Tests
             EwsManager manager = m_events.Ews();
             manager.subscribeUser("carol", Recorder.Domain, EwsManager.eAuthType.DirectAuth);
             manager.deleteMails("carol");
+            Assert.Null(manager.getLatestMail("carol"));
             AddVoicemail(manager, "carol", "vm-first");
+            // The latest of more than a page of 1000 items.
+            for (int i = 0; i < 999; i++) Recorder.Deliver("carol");
             string latest = AddVoicemail(manager, "carol", "vm-latest");
-            Assert.Equal(2, manager.getMailsCount("carol"));
+            Assert.Equal(1001, manager.getMailsCount("carol"));
             Assert.Equal(latest, manager.getLatestMail("carol").Id.UniqueId);
             manager.deleteMails("carol");
             Assert.Equal(0, manager.getMailsCount("carol"));

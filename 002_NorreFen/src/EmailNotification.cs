@@ -49,7 +49,8 @@ namespace NorreFen
                 m_service.TraceListener.Trace("unsubscribe Error", ex.Message);
                 if (m_streamingsubscription != null)
                 {
-                    m_streamingsubscription.Unsubscribe();
+                    try { m_streamingsubscription.Unsubscribe(); }
+                    catch (Exception retryEx) { m_service.TraceListener.Trace("unsubscribe Error", retryEx.Message); }
                 }
             }
             catch (Microsoft.Exchange.WebServices.Data.ServiceRequestException ex)
@@ -69,7 +70,8 @@ namespace NorreFen
                 m_service.TraceListener.Trace("unsubscribe Error exception info", ex.ToString());
                 if (m_streamingsubscription != null)
                 {
-                    m_streamingsubscription.Unsubscribe();
+                    try { m_streamingsubscription.Unsubscribe(); }
+                    catch (Exception retryEx) { m_service.TraceListener.Trace("unsubscribe Error", retryEx.Message); }
                 }
                 m_service.TraceListener.Trace("Error", ex.Message);
             }
@@ -228,10 +230,12 @@ namespace NorreFen
         void OnEvent(object sender, NotificationEventArgs args)
         {
 
-            try
+            StreamingSubscription subscription = args.Subscription;
+            foreach (NotificationEvent notification in args.Events)
             {
-                StreamingSubscription subscription = args.Subscription;
-                foreach (NotificationEvent notification in args.Events)
+                // Each notification is handled on its own, so one that fails does not skip the
+                // rest of the batch.
+                try
                 {
                     // Only item events are handled; folder events and other event types fall
                     // through unreported.
@@ -279,17 +283,17 @@ namespace NorreFen
                         }
                     }
                 }
-            }
 
-            catch (Microsoft.Exchange.WebServices.Data.ServiceRequestException ex)
-            {
-                m_service.TraceListener.Trace("OnEvent service request exception Info=", ex.ToString());
-                m_service.TraceListener.Trace("Error", ex.Message);
-            }
-            catch (Exception ex)
-            {
-                m_service.TraceListener.Trace("OnEvent exception Info=", ex.ToString());
-                m_service.TraceListener.Trace("Error", ex.Message);
+                catch (Microsoft.Exchange.WebServices.Data.ServiceRequestException ex)
+                {
+                    m_service.TraceListener.Trace("OnEvent service request exception Info=", ex.ToString());
+                    m_service.TraceListener.Trace("Error", ex.Message);
+                }
+                catch (Exception ex)
+                {
+                    m_service.TraceListener.Trace("OnEvent exception Info=", ex.ToString());
+                    m_service.TraceListener.Trace("Error", ex.Message);
+                }
             }
 
         }

@@ -54,6 +54,9 @@ namespace NorreFen
                 string username;
                 string domain1;
                 extractUsername(serviceAccount, out domain1, out username);
+                // On-premises credentials use the user@domain form; they are set first, since the
+                // fallback autodiscover in setupEndPoint authenticates with them.
+                m_service.Credentials = new WebCredentials(username + "@" + domain1, servicePassword);
                 if (discoverUrl.Length > 0)
                 {
                     m_service.Url = new Uri(discoverUrl);
@@ -64,8 +67,6 @@ namespace NorreFen
                     // to look up, with the organisation domain for the lookup.
                     setupEndPoint(username, domain1, servicePassword, username, domain, level);
                 }
-                // On-premises credentials use the user@domain form.
-                m_service.Credentials = new WebCredentials(username + "@" + domain1, servicePassword);
             }
             else
             {
@@ -168,30 +169,31 @@ namespace NorreFen
             service.TraceFlags = logLevel;
             service.TraceEnabled = (logLevel != TraceFlags.None);
 
-            Uri redirectUri = null;
+            Uri redirectUri = service.Url;
+            string emailAddress = username + "@" + domain;
             // Do the autodiscover.
             // This will cycle through Autodiscover endpoints until a valid response is returned.
             GetUserSettingsResponse userSettings = null;
             int nMaxLoop = 3;
             for (int nLoop = 0; nLoop < nMaxLoop; nLoop++)
             {
-                // On the first pass redirectUri is null, so the service chooses its own endpoint;
-                // later passes follow the last redirect.
+                // The first pass uses the Exchange Online endpoint set above; later passes follow
+                // the last URL redirect.
                 service.Url = redirectUri;
                 // SCP lookup is used on the first two attempts and turned off on the third.
                 service.EnableScpLookup = (nLoop < 2) ? true : false;
                 userSettings =
                     service.GetUserSettings(
-                        username + "@" + domain,
+                        emailAddress,
                         UserSettingName.ExternalEwsUrl
                     );
                 // If the response contains a redirection response, repeat the loop using the  
-                // URL specified in the redirect.
+                // address or URL specified in the redirect.
                 if (userSettings.ErrorCode == Microsoft.Exchange.WebServices.Autodiscover.AutodiscoverErrorCode.RedirectAddress)
                 {
-                    // Address and URL redirects are handled the same way: the target becomes the
-                    // next endpoint to query.
-                    redirectUri = new Uri(userSettings.RedirectTarget);
+                    // An address redirect names another address to look up at the same endpoint;
+                    // a URL redirect names the next endpoint to query.
+                    emailAddress = userSettings.RedirectTarget;
                 }
                 else if (userSettings.ErrorCode == Microsoft.Exchange.WebServices.Autodiscover.AutodiscoverErrorCode.RedirectUrl)
                 {

@@ -93,8 +93,21 @@ namespace NorreFen
                                                                         m_serviceAppId, m_servicetTntId, m_serviceClientSc,
                                                                         m_discoverUrl, username, m_ntfHandler, m_logLevel, auth);
             // Dictionary.Add throws ArgumentException if the user is already subscribed; call
-            // unsubscribeUser first to replace a handler. This runs without the lock.
-            m_serviceDict.Add(username, ewsHandler);
+            // unsubscribeUser first to replace a handler. Only the Add takes the lock, so a slow
+            // subscription does not hold up the other users.
+            if (setLock() == true)
+            {
+                try
+                {
+                    m_serviceDict.Add(username, ewsHandler);
+                }
+                finally
+                {
+                    setUnlock();
+                }
+            }
+            else
+                m_trace.Trace("Error", "subscribeUser: Unable to set mutex due to timeout, user=" + username);
         }
 
         private TraceFlags intToTraceLevel(int logLevel)
@@ -126,14 +139,26 @@ namespace NorreFen
             m_logLevel = intToTraceLevel(logLevel);
             m_rootService.TraceFlags = m_logLevel;
             m_rootService.TraceEnabled = (m_logLevel != TraceFlags.None);
-            // Changes every registered handler's service and the root one; runs without the lock,
-            // so it can race with subscribe or unsubscribe.
-            foreach (var item in m_serviceDict)
+            // Changes every registered handler's service and the root one; the handlers are
+            // walked under the lock, so subscribe and unsubscribe cannot change them meanwhile.
+            if (setLock() == true)
             {
-                var service = item.Value.getService();
-                service.TraceFlags = m_logLevel;
-                service.TraceEnabled = (m_logLevel != TraceFlags.None);
+                try
+                {
+                    foreach (var item in m_serviceDict)
+                    {
+                        var service = item.Value.getService();
+                        service.TraceFlags = m_logLevel;
+                        service.TraceEnabled = (m_logLevel != TraceFlags.None);
+                    }
+                }
+                finally
+                {
+                    setUnlock();
+                }
             }
+            else
+                m_trace.Trace("Error", "updateLogLevel: Unable to set mutex due to timeout");
         }
 
         public void processChanges(string username, ArrayList items)
@@ -523,15 +548,14 @@ namespace NorreFen
             Folder folder = Folder.Bind(service, WellKnownFolderName.Inbox);
 
             int numberOfItems = 1000;
-            ItemView view = new ItemView(numberOfItems);
+            // The page is the last 1000 items of the Inbox, so it ends with the latest one.
+            ItemView view = new ItemView(numberOfItems, Math.Max(folder.TotalCount - numberOfItems, 0));
             FindItemsResults<Item> foundItems = folder.FindItems(view);
 
-            // Takes the element at TotalCount - 1 of at most 1000 returned items; with an empty
-            // Inbox this index is -1 and ElementAt throws, and with more than 1000 items it is
-            // beyond the page.
-            var mail = foundItems.ElementAt<Item>(foundItems.TotalCount - 1);
+            // Takes the last returned item; an empty Inbox has none and gives null.
+            var mail = foundItems.ElementAtOrDefault<Item>(foundItems.Items.Count - 1);
 
-            return EmailMessage.Bind(service, mail.Id);
+            return mail == null ? null : EmailMessage.Bind(service, mail.Id);
         }
 
         public void deleteMails(string username)

@@ -29,10 +29,14 @@ namespace Microsoft.Exchange.WebServices.Autodiscover
         public TraceFlags TraceFlags { get; set; }
         public bool TraceEnabled { get; set; }
 
+        /// <summary>Answers for the mailboxes the server holds, when found from the domain (no Url)
+        /// or asked at the server's own endpoint, https://autodiscover.DOMAIN/...; another
+        /// endpoint, such as Exchange Online's, holds none of them.</summary>
         public GetUserSettingsResponse GetUserSettings(string userSmtpAddress, params UserSettingName[] userSettingNames)
         {
             var response = new GetUserSettingsResponse();
-            if (!ExchangeStandIn.Holds(userSmtpAddress))
+            string ownHost = "autodiscover." + userSmtpAddress.Substring(userSmtpAddress.IndexOf('@') + 1);
+            if (!ExchangeStandIn.Holds(userSmtpAddress) || (Url != null && !Url.Host.Equals(ownHost, StringComparison.OrdinalIgnoreCase)))
             {
                 response.ErrorCode = AutodiscoverErrorCode.InvalidUser;
                 response.ErrorMessage = "Invalid user: '" + userSmtpAddress + "'";

@@ -95,9 +95,11 @@ namespace Microsoft.Exchange.WebServices.Data
         public ImpersonatedUserId ImpersonatedUserId { get; set; }
         public IDictionary<string, string> HttpHeaders { get; } = new Dictionary<string, string>();
 
+        /// <summary>Finds the EWS URL of a mailbox the server holds; like the server, it refuses
+        /// a service that has no credentials to authenticate with.</summary>
         public void AutodiscoverUrl(string emailAddress, AutodiscoverRedirectionUrlValidationCallback validateRedirectionUrlCallback)
         {
-            if (!ExchangeStandIn.Holds(emailAddress))
+            if (Credentials == null || !ExchangeStandIn.Holds(emailAddress))
             {
                 throw new AutodiscoverLocalException("The Autodiscover service couldn't be located.");
             }
@@ -107,7 +109,7 @@ namespace Microsoft.Exchange.WebServices.Data
         public FindItemsResults<Item> FindItems(FolderId parentFolderId, SearchFilter searchFilter, ItemView view)
         {
             return Execute("FindItem", box => new FindItemsResults<Item>(this,
-                box.Items.Where(i => i.Folder == parentFolderId.Name && searchFilter.Matches(i)), view.PageSize));
+                box.Items.Where(i => i.Folder == parentFolderId.Name && searchFilter.Matches(i)), view));
         }
 
         public StreamingSubscription SubscribeToStreamingNotifications(IEnumerable<FolderId> folderIds, params EventType[] eventTypes)

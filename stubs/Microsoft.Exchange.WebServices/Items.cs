@@ -57,7 +57,9 @@ namespace Microsoft.Exchange.WebServices.Data
     public sealed class ItemView
     {
         public ItemView(int pageSize) { PageSize = pageSize; }
+        public ItemView(int pageSize, int offset) { PageSize = pageSize; Offset = offset; }
         public int PageSize { get; }
+        public int Offset { get; }
         public PropertySet PropertySet { get; set; }
     }
 
@@ -84,11 +86,11 @@ namespace Microsoft.Exchange.WebServices.Data
 
     public sealed class FindItemsResults<T> : IEnumerable<T> where T : Item
     {
-        internal FindItemsResults(ExchangeService service, IEnumerable<StoredItem> found, int pageSize)
+        internal FindItemsResults(ExchangeService service, IEnumerable<StoredItem> found, ItemView view)
         {
             var all = found.ToList();
             TotalCount = all.Count;
-            Items = new Collection<T>(all.Take(pageSize).Select(i => (T)(Item)new EmailMessage(service, i, null)).ToList());
+            Items = new Collection<T>(all.Skip(view.Offset).Take(view.PageSize).Select(i => (T)(Item)new EmailMessage(service, i, null)).ToList());
         }
         public Collection<T> Items { get; }
         public int TotalCount { get; }
@@ -230,7 +232,7 @@ namespace Microsoft.Exchange.WebServices.Data
 
         public FindItemsResults<Item> FindItems(ItemView view)
         {
-            return m_service.Execute("FindItem", box => new FindItemsResults<Item>(m_service, box.Items.Where(i => i.Folder == m_name), view.PageSize));
+            return m_service.Execute("FindItem", box => new FindItemsResults<Item>(m_service, box.Items.Where(i => i.Folder == m_name), view));
         }
 
         public void Empty(DeleteMode deleteMode, bool deleteSubFolders)

@@ -88,6 +88,7 @@ namespace Microsoft.Exchange.WebServices.Data
         private readonly int m_lifetimeMinutes;
         private Timer m_lifetime;
         private Task m_tail = Task.FromResult(0);
+        private List<NotificationEvent> m_waiting;
         internal bool IsOpen;
 
         public StreamingSubscriptionConnection(ExchangeService service, int lifetime)
@@ -139,9 +140,24 @@ namespace Microsoft.Exchange.WebServices.Data
             Post(() => OnDisconnect?.Invoke(this, new SubscriptionErrorEventArgs(null, exception)));
         }
 
+        /// <summary>Events that come while an earlier batch is still being handled wait, and are
+        /// raised together as the next batch, as the server sends them in one response.</summary>
         internal void Deliver(StreamingSubscription subscription, NotificationEvent ev)
         {
-            Post(() => OnNotificationEvent?.Invoke(this, new NotificationEventArgs(subscription, new[] { ev })));
+            lock (Subscriptions)
+            {
+                if (m_waiting != null)
+                {
+                    m_waiting.Add(ev);
+                    return;
+                }
+                var batch = m_waiting = new List<NotificationEvent> { ev };
+                Post(() =>
+                {
+                    lock (Subscriptions) m_waiting = null;
+                    OnNotificationEvent?.Invoke(this, new NotificationEventArgs(subscription, batch));
+                });
+            }
         }
 
         /// <summary>Raises events one after another, in order, off the caller's thread.</summary>
