@@ -56,7 +56,7 @@ namespace Tests
             EwsManager manager = m_events.Ews();
             var held = new ManualResetEventSlim();
             var release = new ManualResetEventSlim();
-            new Thread(() => { manager.setLock(); held.Set(); release.Wait(); manager.setUnlock(); }).Start();
+            new Thread(() => { manager.setLock(); held.Set(); release.Wait(); manager.setUnlock(); }) { IsBackground = true }.Start();
             held.Wait();
             Task subscribing = Task.Run(() => manager.subscribeUser("ivy", Recorder.Domain, EwsManager.eAuthType.DirectAuth));
             Assert.False(subscribing.Wait(1000), "subscribeUser waits while another call holds the lock");
