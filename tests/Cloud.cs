@@ -18,7 +18,7 @@ namespace Tests
         public const string AppId = "app-1";
         public const string Tenant = "tenant-1";
         public const string Secret = "secret-1";
-        public const int RatePerSecond = 60;
+        public const int RatePerSecond = 30;
         public static readonly int Port;
         private static readonly HttpClient s_http;
         private static readonly Process s_process;

@@ -63,7 +63,9 @@ namespace CloudStandIn
             while (true)
             {
                 TcpClient client = listener.AcceptTcpClient();
-                Task.Run(() => Serve(client));
+                // A thread of its own: a kept-alive connection waits on its socket for as long as
+                // the client keeps it, and on the thread pool such waits starve new connections.
+                Task.Factory.StartNew(() => Serve(client), TaskCreationOptions.LongRunning);
             }
         }
 
