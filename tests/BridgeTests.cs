@@ -15,27 +15,27 @@ namespace Tests
 
         public BridgeTests()
         {
-            var log = (boost.u*)Marshal.AllocHGlobal(sizeof(boost.u));
-            var lost = (boost.u*)Marshal.AllocHGlobal(sizeof(boost.u));
-            var created = (boost.at*)Marshal.AllocHGlobal(sizeof(boost.at));
-            var modified = (boost.au*)Marshal.AllocHGlobal(sizeof(boost.au));
-            var deleted = (boost.v*)Marshal.AllocHGlobal(sizeof(boost.v));
-            var excluded = (boost.v*)Marshal.AllocHGlobal(sizeof(boost.v));
-            boost.u.create(log, a => m_events.Add("log|" + Module1.mb(a)));
-            boost.u.create(lost, a => m_events.Lost(Module1.mb(a)));
-            boost.at.create(created, (a, b, c, d, e) => m_events.New(Module1.mb(a), Module1.mb(b), Module1.mb(c), Module1.mb(d), Module1.mb(e)));
-            boost.au.create(modified, (a, b, read) => m_events.Modified(Module1.mb(a), Module1.mb(b), read));
-            boost.v.create(deleted, (a, b) => m_events.Deleted(Module1.mb(a), Module1.mb(b)));
-            boost.v.create(excluded, (a, b) => m_events.Excluded(Module1.mb(a), Module1.mb(b)));
+            var log = (boost.function1*)Marshal.AllocHGlobal(sizeof(boost.function1));
+            var lost = (boost.function1*)Marshal.AllocHGlobal(sizeof(boost.function1));
+            var created = (boost.function5*)Marshal.AllocHGlobal(sizeof(boost.function5));
+            var modified = (boost.function3*)Marshal.AllocHGlobal(sizeof(boost.function3));
+            var deleted = (boost.function2*)Marshal.AllocHGlobal(sizeof(boost.function2));
+            var excluded = (boost.function2*)Marshal.AllocHGlobal(sizeof(boost.function2));
+            boost.function1.create(log, a => m_events.Add("log|" + Module1.marshal_as_String(a)));
+            boost.function1.create(lost, a => m_events.Lost(Module1.marshal_as_String(a)));
+            boost.function5.create(created, (a, b, c, d, e) => m_events.New(Module1.marshal_as_String(a), Module1.marshal_as_String(b), Module1.marshal_as_String(c), Module1.marshal_as_String(d), Module1.marshal_as_String(e)));
+            boost.function3.create(modified, (a, b, read) => m_events.Modified(Module1.marshal_as_String(a), Module1.marshal_as_String(b), read));
+            boost.function2.create(deleted, (a, b) => m_events.Deleted(Module1.marshal_as_String(a), Module1.marshal_as_String(b)));
+            boost.function2.create(excluded, (a, b) => m_events.Excluded(Module1.marshal_as_String(a), Module1.marshal_as_String(b)));
             Module1.hu(m_bridge, false, S(Recorder.Domain), S("CONTOSO\\svc"), S("secret"), S(""), S(""), S(""), S(Recorder.EwsUrl),
                 log, created, modified, deleted, excluded, lost, 0);
             // The proxy keeps copies: the host may destroy its own callbacks at once.
-            Module1.ik(log);
-            Module1.ik(lost);
-            Module1.iv(created);
-            Module1.iw(modified);
-            Module1.il(deleted);
-            Module1.il(excluded);
+            Module1.function_dtor(log);
+            Module1.function_dtor(lost);
+            Module1.function_dtor(created);
+            Module1.function_dtor(modified);
+            Module1.function_dtor(deleted);
+            Module1.function_dtor(excluded);
         }
 
         public void Dispose()
@@ -43,9 +43,9 @@ namespace Tests
             if (m_bridge->m_proxy != null) Module1.hv(m_bridge);
         }
 
-        private static std.r* S(string value)
+        private static std.basic_string* S(string value)
         {
-            return Module1.mc((std.r*)Marshal.AllocHGlobal(sizeof(std.r)), value);
+            return Module1.marshal_as_basic_string((std.basic_string*)Marshal.AllocHGlobal(sizeof(std.basic_string)), value);
         }
 
         private string AddVoicemail(string user, string vmId)
@@ -59,7 +59,7 @@ namespace Tests
         [Fact]
         public void HuCreatesTheBridgeAndHvDestroysIt()
         {
-            Assert.NotNull(Module1.ks((bm*)m_bridge->m_proxy));
+            Assert.NotNull(Module1.gcroot_get((gcroot<NorreFen.EwsManager>*)m_bridge->m_proxy));
             Module1.hw(m_bridge, S("kim"), S(Recorder.Domain));
             Module1.hv(m_bridge);
             m_bridge->m_proxy = null;
@@ -96,11 +96,11 @@ namespace Tests
             Assert.NotNull(m_events.WaitFor("mod|ned|" + read));
             m_events.Clear();
             var items = (ExchangeInfo*)Marshal.AllocHGlobal(2 * sizeof(ExchangeInfo));
-            Module1.mc(&items[0].exchangeId, unread);
+            Module1.marshal_as_basic_string(&items[0].exchangeId, unread);
             items[0].read = true;
-            Module1.mc(&items[1].exchangeId, read);
+            Module1.marshal_as_basic_string(&items[1].exchangeId, read);
             items[1].read = true;
-            var vector = new std.av { _Myfirst = items, _Mylast = items + 2, _Myend = items + 2 };
+            var vector = new std.vector { _Myfirst = items, _Mylast = items + 2, _Myend = items + 2 };
             Module1.ic(m_bridge, S("ned"), S(Recorder.Domain), &vector);
             Assert.Equal(new[] { "mod|ned|" + unread + "|False" }, m_events.Lines.FindAll(l => !l.StartsWith("log|")));
         }

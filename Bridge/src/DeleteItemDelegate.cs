@@ -19,7 +19,7 @@ unsafe class DeleteItemDelegate
         EwsProxy* proxy_ptr = m_proxy;
         if (proxy_ptr != null)
         {
-            Module1.je(proxy_ptr, username, exchangeId);
+            Module1.EwsProxy_callDelete(proxy_ptr, username, exchangeId);
         }
     }
 }

@@ -15,19 +15,19 @@ unsafe struct EwsBridge
 [StructLayout(LayoutKind.Sequential, Size = 232)]
 struct EwsProxy
 {
-    internal bm m_manager;
-    internal msclr.ax m_lostDlg;
-    internal msclr.ay m_modifiedDlg;
-    internal msclr.az m_excludeDlg;
-    internal msclr.ba m_deleteDlg;
-    internal msclr.bb m_newDlg;
-    internal msclr.bc m_traceDlg;
-    internal boost.u m_logCb;
-    internal boost.at m_newCb;
-    internal boost.au m_modCb;
-    internal boost.v m_delCb;
-    internal boost.v m_excludeCb;
-    internal boost.u m_lostCb;
+    internal gcroot<NorreFen.EwsManager> m_manager;
+    internal msclr.auto_gcroot<LostDelegate> m_lostDlg;
+    internal msclr.auto_gcroot<ModifiedItemDelegate> m_modifiedDlg;
+    internal msclr.auto_gcroot<ExcludeItemDelegate> m_excludeDlg;
+    internal msclr.auto_gcroot<DeleteItemDelegate> m_deleteDlg;
+    internal msclr.auto_gcroot<NewItemDelegate> m_newDlg;
+    internal msclr.auto_gcroot<TraceDelegate> m_traceDlg;
+    internal boost.function1 m_logCb;
+    internal boost.function5 m_newCb;
+    internal boost.function3 m_modCb;
+    internal boost.function2 m_delCb;
+    internal boost.function2 m_excludeCb;
+    internal boost.function1 m_lostCb;
 }
 
 /// <summary>
@@ -37,6 +37,6 @@ struct EwsProxy
 [StructLayout(LayoutKind.Explicit, Size = 56)]
 struct ExchangeInfo
 {
-    [FieldOffset(0)] internal std.r exchangeId;
+    [FieldOffset(0)] internal std.basic_string exchangeId;
     [FieldOffset(24)] internal bool read;
 }

@@ -19,7 +19,7 @@ unsafe class ExcludeItemDelegate
         EwsProxy* proxy_ptr = m_proxy;
         if (proxy_ptr != null)
         {
-            Module1.jd(proxy_ptr, username, exchangeId);
+            Module1.EwsProxy_callExclude(proxy_ptr, username, exchangeId);
         }
     }
 }

@@ -19,7 +19,7 @@ unsafe class LostDelegate
         EwsProxy* proxy_ptr = m_proxy;
         if (proxy_ptr != null)
         {
-            Module1.jb(proxy_ptr, msg);
+            Module1.EwsProxy_callLost(proxy_ptr, msg);
         }
     }
 }

@@ -19,7 +19,7 @@ unsafe class ModifiedItemDelegate
         EwsProxy* proxy_ptr = m_proxy;
         if (proxy_ptr != null)
         {
-            Module1.jc(proxy_ptr, username, exchangeId, readProperty);
+            Module1.EwsProxy_callModified(proxy_ptr, username, exchangeId, readProperty);
         }
     }
 }

@@ -9,25 +9,25 @@ using System.Threading;
 
 internal partial class Module1 {
     [FixedAddressValueType]
-    internal static d.Progress fp;
+    internal static CrtImplementationDetails.Progress fp;
     [FixedAddressValueType]
-    internal static int fr;
+    internal static int Uninitialized;
     [FixedAddressValueType]
-    internal static d.Progress fs;
+    internal static CrtImplementationDetails.Progress fs;
     [FixedAddressValueType]
-    internal static int fx;
+    internal static int Initialized;
     [FixedAddressValueType]
-    internal static d.Progress fy;
+    internal static CrtImplementationDetails.Progress fy;
     [FixedAddressValueType]
     internal static bool ga;
     [FixedAddressValueType]
-    internal static d.Progress gb;
+    internal static CrtImplementationDetails.Progress gb;
     [FixedAddressValueType]
     internal static unsafe delegate*<void>* __onexitend_app_domain;
     [FixedAddressValueType]
-    internal static unsafe void* go;
+    internal static unsafe void* _lock;
     [FixedAddressValueType]
-    internal static int gp;
+    internal static int _lock_ref_count;
     [FixedAddressValueType]
     internal static uint __exit_list_size_app_domain;
     [FixedAddressValueType]
@@ -93,17 +93,17 @@ internal partial class Module1 {
     [DllImport("msvcp140.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?_Xlength_error@std@@YAXPBD@Z", SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void oc(sbyte* p0);
+    internal static extern unsafe void _Xlength_error(sbyte* p0);
 
     [DllImport("msvcp140.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?_Xout_of_range@std@@YAXPBD@Z", SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void od(sbyte* p0);
+    internal static extern unsafe void _Xout_of_range(sbyte* p0);
 
     [DllImport("msvcp140.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "?_Xbad_alloc@std@@YAXXZ", SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern void oe();
+    internal static extern void _Xbad_alloc();
 
     [DllImport("libc", CallingConvention = CallingConvention.Cdecl, EntryPoint = "malloc")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
@@ -164,31 +164,31 @@ internal partial class Module1 {
 
     /// <summary>
     /// Allocates room for _Count elements of _Sz bytes each. A zero count returns null without
-    /// allocating. Blocks of 4096 bytes or more can be placed on a 32-byte boundary, and gv must be
-    /// given the same count, size and alignment choice to free them.
+    /// allocating. Blocks of 4096 bytes or more can be placed on a 32-byte boundary, and
+    /// _Deallocate must be given the same count, size and alignment choice to free them.
     /// </summary>
-    internal static unsafe void* gu(uint _Count, uint _Sz, [MarshalAs(UnmanagedType.U1)] bool _Try_aligned_allocation) {
+    internal static unsafe void* _Allocate(uint _Count, uint _Sz, [MarshalAs(UnmanagedType.U1)] bool _Try_aligned_allocation) {
         void* result;
         if (_Count == 0U) {
             return null;
         }
-        // Checks for overflow before multiplying. If _Count * _Sz would not fit in 32 bits, oe is
-        // called and the product is never used.
+        // Checks for overflow before multiplying. If _Count * _Sz would not fit in 32 bits,
+        // _Xbad_alloc is called and the product is never used.
         if (uint.MaxValue / _Sz < _Count) {
-            Module1.oe();
+            Module1._Xbad_alloc();
         }
         uint size = _Count * _Sz;
         // Aligned placement applies only to large blocks. Smaller requests go straight to @new,
-        // and gv skips its pointer recovery for them on the same 4096-byte test.
+        // and _Deallocate skips its pointer recovery for them on the same 4096-byte test.
         if (_Try_aligned_allocation && 4096U <= size) {
             // The 35 extra bytes are 31 for rounding up to a 32-byte boundary plus 4 for the
             // stored raw pointer. That guarantees at least 4 bytes sit between the raw start and
             // the aligned address.
             uint paddedSize = size + 35U;
             // Unsigned addition wraps. If size is within 35 of uint.MaxValue the padded size comes
-            // out smaller, so that case goes to oe.
+            // out smaller, so that case goes to _Xbad_alloc.
             if (paddedSize <= size) {
-                Module1.oe();
+                Module1._Xbad_alloc();
             }
             void* raw = Module1.@new(paddedSize);
             if (raw == null) {
@@ -196,7 +196,7 @@ internal partial class Module1 {
             }
             // Rounds up to the next multiple of 32. For example, raw 0x1004 gives (0x1004 + 35) &
             // ~31 = 0x1020, which leaves 28 bytes in front. The raw pointer is written into the 4
-            // bytes just below the aligned address so gv can find it again.
+            // bytes just below the aligned address so _Deallocate can find it again.
             uint alignedAddress = ((uint)raw + 35U) & 4294967264U;
             *((int*)(alignedAddress - 4U)) = (int)raw;
             result = (void*)alignedAddress;
@@ -210,10 +210,10 @@ internal partial class Module1 {
     }
 
     /// <summary>
-    /// Frees a block from gu. _Count and _Sz must match the allocation so the 4096-byte test makes
-    /// the same choice and the right pointer reaches delete.
+    /// Frees a block from _Allocate. _Count and _Sz must match the allocation so the 4096-byte test
+    /// makes the same choice and the right pointer reaches delete.
     /// </summary>
-    internal static unsafe void gv(void* _Ptr, uint _Count, uint _Sz) {
+    internal static unsafe void _Deallocate(void* _Ptr, uint _Count, uint _Sz) {
         if (_Count > uint.MaxValue / _Sz) {
             Module1._invalid_parameter_noinfo_noreturn();
         }
@@ -227,8 +227,8 @@ internal partial class Module1 {
             }
             uint rawAddress = (uint)(*((int*)((byte*)_Ptr - 4)));
             // The stored raw address has to lie below the aligned pointer, at least 4 bytes and at
-            // most 35 bytes away, because that is the only range gu can produce. For example,
-            // 0x1020 - 0x1004 = 28 passes. Anything else stops at
+            // most 35 bytes away, because that is the only range _Allocate can produce. For
+            // example, 0x1020 - 0x1004 = 28 passes. Anything else stops at
             // _invalid_parameter_noinfo_noreturn before delete is reached.
             if (!(rawAddress < (uint)_Ptr)) {
                 Module1._invalid_parameter_noinfo_noreturn();
@@ -248,15 +248,16 @@ internal partial class Module1 {
     internal static unsafe void hg(std.aa* value) {
     }
 
-    internal static unsafe void hj(std.ab._Bxty* value) {
+    internal static unsafe void hj(std._String_val._Bxty* value) {
     }
 
     /// <summary>
     /// Builds the proxy for a bridge. The bridge's first pointer-sized field takes ownership of the
-    /// 232-byte EwsProxy, and hv frees it. Each std.r argument goes through mb before iu receives
-    /// it. The isOnline flag and the credential set are forwarded as given.
+    /// 232-byte EwsProxy, and hv frees it. Each std.basic_string argument goes through
+    /// marshal_as_String before EwsProxy_ctor receives it. The isOnline flag and the credential set
+    /// are forwarded as given.
     /// </summary>
-    internal static unsafe EwsBridge* hu(EwsBridge* bridge, [MarshalAs(UnmanagedType.U1)] bool isOnline, std.r* domain, std.r* serviceUsername, std.r* servicePassword, std.r* appId, std.r* tntId, std.r* clientSc, std.r* discoverUrl, boost.u* logCb, boost.at* newCb, boost.au* modCb, boost.v* delCb, boost.v* excludeCb, boost.u* lostCb, int logLevel) {
+    internal static unsafe EwsBridge* hu(EwsBridge* bridge, [MarshalAs(UnmanagedType.U1)] bool isOnline, std.basic_string* domain, std.basic_string* serviceUsername, std.basic_string* servicePassword, std.basic_string* appId, std.basic_string* tntId, std.basic_string* clientSc, std.basic_string* discoverUrl, boost.function1* logCb, boost.function5* newCb, boost.function3* modCb, boost.function2* delCb, boost.function2* excludeCb, boost.function1* lostCb, int logLevel) {
         EwsProxy* ewsProxy;
         bool constructed;
         EwsProxy* ptr;
@@ -271,12 +272,13 @@ internal partial class Module1 {
                 ptr = null;
                 constructed = true;
             } else {
-                ptr = Module1.iu(ewsProxy, isOnline, Module1.mb(domain), Module1.mb(serviceUsername), Module1.mb(servicePassword), Module1.mb(appId), Module1.mb(tntId), Module1.mb(clientSc), Module1.mb(discoverUrl), logCb, newCb, modCb, delCb, excludeCb, lostCb, logLevel);
+                ptr = Module1.EwsProxy_ctor(ewsProxy, isOnline, Module1.marshal_as_String(domain), Module1.marshal_as_String(serviceUsername), Module1.marshal_as_String(servicePassword), Module1.marshal_as_String(appId), Module1.marshal_as_String(tntId), Module1.marshal_as_String(clientSc), Module1.marshal_as_String(discoverUrl), logCb, newCb, modCb, delCb, excludeCb, lostCb, logLevel);
                 constructed = true;
             }
         } finally {
-            // The flag is set only after iu returns. If iu or any mb conversion throws, the raw
-            // memory is released here and the bridge field is left untouched.
+            // The flag is set only after EwsProxy_ctor returns. If EwsProxy_ctor or any
+            // marshal_as_String conversion throws, the raw memory is released here and the bridge
+            // field is left untouched.
             if (!(constructed)) {
                 Module1.delete(((void*)ewsProxy), 232U);
             }
@@ -286,46 +288,48 @@ internal partial class Module1 {
     }
 
     /// <summary>
-    /// Tears down the proxy: ix runs first, then the 232-byte block is freed. The bridge field is
-    /// not cleared, so calling any method on this bridge afterwards would use freed memory.
+    /// Tears down the proxy: EwsProxy_dtor runs first, then the 232-byte block is freed. The bridge
+    /// field is not cleared, so calling any method on this bridge afterwards would use freed
+    /// memory.
     /// </summary>
     internal static unsafe void hv(EwsBridge* bridge) {
         EwsProxy* ewsProxy = *((EwsProxy**)bridge);
         if (ewsProxy != null) {
-            Module1.ix(ewsProxy);
+            Module1.EwsProxy_dtor(ewsProxy);
             Module1.delete(((void*)ewsProxy), 232U);
         }
     }
 
-    internal static unsafe void hw(EwsBridge* bridge, std.r* username, std.r* domain) {
-        Module1.iz(*((EwsProxy**)bridge), Module1.mb(username), Module1.mb(domain));
+    internal static unsafe void hw(EwsBridge* bridge, std.basic_string* username, std.basic_string* domain) {
+        Module1.EwsProxy_subscribeUser(*((EwsProxy**)bridge), Module1.marshal_as_String(username), Module1.marshal_as_String(domain));
     }
 
-    internal static unsafe void hx(EwsBridge* bridge, std.r* username, std.r* domain) {
-        Module1.ja(*((EwsProxy**)bridge), Module1.mb(username), Module1.mb(domain));
+    internal static unsafe void hx(EwsBridge* bridge, std.basic_string* username, std.basic_string* domain) {
+        Module1.EwsProxy_unsubscribeUser(*((EwsProxy**)bridge), Module1.marshal_as_String(username), Module1.marshal_as_String(domain));
     }
 
     internal static unsafe void hy(EwsBridge* bridge) {
-        Module1.iy(*((EwsProxy**)bridge));
+        Module1.EwsProxy_unsubscribeAllUsers(*((EwsProxy**)bridge));
     }
 
-    internal static unsafe void hz(EwsBridge* bridge, std.r* mxSysId, std.r* vmId, std.r* userId, std.r* username, std.r* domain, std.r* from, std.r* fileName, int itemType) {
-        Module1.jg(*((EwsProxy**)bridge), Module1.mb(mxSysId), Module1.mb(vmId), Module1.mb(userId), Module1.mb(username), Module1.mb(domain), Module1.mb(from), Module1.mb(fileName), itemType);
+    internal static unsafe void hz(EwsBridge* bridge, std.basic_string* mxSysId, std.basic_string* vmId, std.basic_string* userId, std.basic_string* username, std.basic_string* domain, std.basic_string* from, std.basic_string* fileName, int itemType) {
+        Module1.EwsProxy_addItem(*((EwsProxy**)bridge), Module1.marshal_as_String(mxSysId), Module1.marshal_as_String(vmId), Module1.marshal_as_String(userId), Module1.marshal_as_String(username), Module1.marshal_as_String(domain), Module1.marshal_as_String(from), Module1.marshal_as_String(fileName), itemType);
     }
 
-    internal static unsafe void ia(EwsBridge* bridge, std.r* username, std.r* recordId, [MarshalAs(UnmanagedType.U1)] bool readProp) {
-        Module1.jh(*((EwsProxy**)bridge), Module1.mb(username), Module1.mb(recordId), readProp);
+    internal static unsafe void ia(EwsBridge* bridge, std.basic_string* username, std.basic_string* recordId, [MarshalAs(UnmanagedType.U1)] bool readProp) {
+        Module1.EwsProxy_updateItem(*((EwsProxy**)bridge), Module1.marshal_as_String(username), Module1.marshal_as_String(recordId), readProp);
     }
 
-    internal static unsafe void ib(EwsBridge* bridge, std.r* username, std.r* recordId) {
-        Module1.ji(*((EwsProxy**)bridge), Module1.mb(username), Module1.mb(recordId));
+    internal static unsafe void ib(EwsBridge* bridge, std.basic_string* username, std.basic_string* recordId) {
+        Module1.EwsProxy_deleteItem(*((EwsProxy**)bridge), Module1.marshal_as_String(username), Module1.marshal_as_String(recordId));
     }
 
     /// <summary>
-    /// Copies a native vector into an ArrayList of ExchangeInformation before handing it to jj. An
-    /// empty vector still calls jj, with an empty list.
+    /// Copies a native vector into an ArrayList of ExchangeInformation before handing it to
+    /// EwsProxy_processChanges. An empty vector still calls EwsProxy_processChanges, with an empty
+    /// list.
     /// </summary>
-    internal static unsafe void ic(EwsBridge* bridge, std.r* username, std.r* domain, std.av* items) {
+    internal static unsafe void ic(EwsBridge* bridge, std.basic_string* username, std.basic_string* domain, std.vector* items) {
         System.Collections.ArrayList arrayList;
         byte* first;
         uint index;
@@ -340,7 +344,7 @@ internal partial class Module1 {
             offset = 0;
             do {
                 ExchangeInfo* info = (ExchangeInfo*)(first + offset);
-                arrayList.Add(new NorreFen.ExchangeInformation(Module1.mb((std.r*)info), *((byte*)info + 24) != 0));
+                arrayList.Add(new NorreFen.ExchangeInformation(Module1.marshal_as_String((std.basic_string*)info), *((byte*)info + 24) != 0));
                 index += 1U;
                 offset += 56;
                 // Begin and end are read again on every pass rather than cached. The count is
@@ -348,45 +352,45 @@ internal partial class Module1 {
                 first = *((byte**)items);
             } while (index < (uint)((*((byte**)items + 1) - first) / 56));
         }
-        Module1.jj(*((EwsProxy**)bridge), Module1.mb(username), Module1.mb(domain), arrayList);
+        Module1.EwsProxy_processChanges(*((EwsProxy**)bridge), Module1.marshal_as_String(username), Module1.marshal_as_String(domain), arrayList);
     }
 
     internal static unsafe void id(EwsBridge* bridge, int logLevel) {
-        Module1.jl(*((EwsProxy**)bridge), logLevel);
+        Module1.EwsProxy_updateLogLevel(*((EwsProxy**)bridge), logLevel);
     }
 
-    internal static unsafe void ie(EwsBridge* bridge, std.r* username, std.r* domain, std.r* vmId) {
-        Module1.jm(*((EwsProxy**)bridge), Module1.mb(username), Module1.mb(domain), Module1.mb(vmId));
+    internal static unsafe void ie(EwsBridge* bridge, std.basic_string* username, std.basic_string* domain, std.basic_string* vmId) {
+        Module1.EwsProxy_checkItemExists(*((EwsProxy**)bridge), Module1.marshal_as_String(username), Module1.marshal_as_String(domain), Module1.marshal_as_String(vmId));
     }
 
-    internal static unsafe void ik(boost.u* callback) {
-        Module1.hd(((boost.y*)callback));
+    internal static unsafe void function_dtor(boost.function1* callback) {
+        Module1.function_base_dtor(((boost.function1_base*)callback));
     }
 
-    internal static unsafe void il(boost.v* callback) {
-        Module1.hh(((boost.w*)callback));
+    internal static unsafe void function_dtor(boost.function2* callback) {
+        Module1.function_base_dtor(((boost.function2_base*)callback));
     }
 
-    internal static unsafe void iv(boost.at* callback) {
-        Module1.kr(((boost.be*)callback));
+    internal static unsafe void function_dtor(boost.function5* callback) {
+        Module1.function_base_dtor(((boost.function5_base*)callback));
     }
 
-    internal static unsafe void iw(boost.au* callback) {
-        Module1.kq(((boost.bd*)callback));
+    internal static unsafe void function_dtor(boost.function3* callback) {
+        Module1.function_base_dtor(((boost.function3_base*)callback));
     }
 
-    internal static unsafe void iy(EwsProxy* proxy) {
-        Module1.ks(((bm*)proxy)).unsubscribeAllUsers();
+    internal static unsafe void EwsProxy_unsubscribeAllUsers(EwsProxy* proxy) {
+        Module1.gcroot_get(((gcroot<NorreFen.EwsManager>*)proxy)).unsubscribeAllUsers();
     }
 
     /// <summary>
     /// Reports whether the GC handle behind this wrapper currently points at a delegate, and
-    /// returns one of msclr's two marker strings. The wrappers from jq through jx do the same for
-    /// their own delegate types.
+    /// returns one of msclr's two marker strings. The other auto_gcroot_safe_bool overloads do the
+    /// same for their own delegate types.
     /// </summary>
-    internal static unsafe string jo(msclr.ax* handle) {
+    internal static unsafe string auto_gcroot_safe_bool(msclr.auto_gcroot<LostDelegate>* handle) {
         int notNull;
-        if (Module1.ke(((bg*)handle)) == null) {
+        if (Module1.gcroot_get(((gcroot<LostDelegate>*)handle)) == null) {
             notNull = 0;
         } else {
             notNull = 1;
@@ -397,9 +401,9 @@ internal partial class Module1 {
         return msclr._detail_class._safe_false;
     }
 
-    internal static unsafe string jq(msclr.ay* handle) {
+    internal static unsafe string auto_gcroot_safe_bool(msclr.auto_gcroot<ModifiedItemDelegate>* handle) {
         int notNull;
-        if (Module1.kg(((bh*)handle)) == null) {
+        if (Module1.gcroot_get(((gcroot<ModifiedItemDelegate>*)handle)) == null) {
             notNull = 0;
         } else {
             notNull = 1;
@@ -410,9 +414,9 @@ internal partial class Module1 {
         return msclr._detail_class._safe_false;
     }
 
-    internal static unsafe string jt(msclr.ba* handle) {
+    internal static unsafe string auto_gcroot_safe_bool(msclr.auto_gcroot<DeleteItemDelegate>* handle) {
         int notNull;
-        if (Module1.kk(((bj*)handle)) == null) {
+        if (Module1.gcroot_get(((gcroot<DeleteItemDelegate>*)handle)) == null) {
             notNull = 0;
         } else {
             notNull = 1;
@@ -423,16 +427,16 @@ internal partial class Module1 {
         return msclr._detail_class._safe_false;
     }
 
-    internal static unsafe string jv(msclr.bb* handle) {
-        if (Module1.km(((bk*)handle)) == null) {
+    internal static unsafe string auto_gcroot_safe_bool(msclr.auto_gcroot<NewItemDelegate>* handle) {
+        if (Module1.gcroot_get(((gcroot<NewItemDelegate>*)handle)) == null) {
             return msclr._detail_class._safe_false;
         }
         return msclr._detail_class._safe_true;
     }
 
-    internal static unsafe string jx(msclr.bc* handle) {
+    internal static unsafe string auto_gcroot_safe_bool(msclr.auto_gcroot<TraceDelegate>* handle) {
         int notNull;
-        if (Module1.ko(((bl*)handle)) == null) {
+        if (Module1.gcroot_get(((gcroot<TraceDelegate>*)handle)) == null) {
             notNull = 0;
         } else {
             notNull = 1;
@@ -449,7 +453,7 @@ internal partial class Module1 {
     /// allowed here.
     /// </summary>
     [SecuritySafeCritical]
-    internal static unsafe LostDelegate ke(bg* handle) {
+    internal static unsafe LostDelegate gcroot_get(gcroot<LostDelegate>* handle) {
         IntPtr intPtr = new IntPtr(*((int*)handle));
         GCHandle gcHandle = GCHandle.FromIntPtr(intPtr);
         return (LostDelegate)gcHandle.Target;
@@ -457,11 +461,11 @@ internal partial class Module1 {
 
     /// <summary>
     /// Frees the GCHandle and zeroes the native field, so the same handle cannot be freed twice
-    /// through this wrapper. Each of kh through kt follows the same pattern for its own type.
+    /// through this wrapper. Each gcroot_dtor overload follows the same pattern for its own type.
     /// </summary>
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static unsafe void kf(bg* handle) {
+    internal static unsafe void gcroot_dtor(gcroot<LostDelegate>* handle) {
         IntPtr intPtr = new IntPtr(*((int*)handle));
         GCHandle gcHandle = GCHandle.FromIntPtr(intPtr);
         gcHandle.Free();
@@ -469,7 +473,7 @@ internal partial class Module1 {
     }
 
     [SecuritySafeCritical]
-    internal static unsafe ModifiedItemDelegate kg(bh* handle) {
+    internal static unsafe ModifiedItemDelegate gcroot_get(gcroot<ModifiedItemDelegate>* handle) {
         IntPtr intPtr = new IntPtr(*((int*)handle));
         GCHandle gcHandle = GCHandle.FromIntPtr(intPtr);
         return (ModifiedItemDelegate)gcHandle.Target;
@@ -477,7 +481,7 @@ internal partial class Module1 {
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static unsafe void kh(bh* handle) {
+    internal static unsafe void gcroot_dtor(gcroot<ModifiedItemDelegate>* handle) {
         IntPtr intPtr = new IntPtr(*((int*)handle));
         GCHandle gcHandle = GCHandle.FromIntPtr(intPtr);
         gcHandle.Free();
@@ -485,7 +489,7 @@ internal partial class Module1 {
     }
 
     [SecuritySafeCritical]
-    internal static unsafe ExcludeItemDelegate ki(bi* handle) {
+    internal static unsafe ExcludeItemDelegate gcroot_get(gcroot<ExcludeItemDelegate>* handle) {
         IntPtr intPtr = new IntPtr(*((int*)handle));
         GCHandle gcHandle = GCHandle.FromIntPtr(intPtr);
         return (ExcludeItemDelegate)gcHandle.Target;
@@ -493,7 +497,7 @@ internal partial class Module1 {
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static unsafe void kj(bi* handle) {
+    internal static unsafe void gcroot_dtor(gcroot<ExcludeItemDelegate>* handle) {
         IntPtr intPtr = new IntPtr(*((int*)handle));
         GCHandle gcHandle = GCHandle.FromIntPtr(intPtr);
         gcHandle.Free();
@@ -501,7 +505,7 @@ internal partial class Module1 {
     }
 
     [SecuritySafeCritical]
-    internal static unsafe DeleteItemDelegate kk(bj* handle) {
+    internal static unsafe DeleteItemDelegate gcroot_get(gcroot<DeleteItemDelegate>* handle) {
         IntPtr intPtr = new IntPtr(*((int*)handle));
         GCHandle gcHandle = GCHandle.FromIntPtr(intPtr);
         return (DeleteItemDelegate)gcHandle.Target;
@@ -509,7 +513,7 @@ internal partial class Module1 {
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static unsafe void kl(bj* handle) {
+    internal static unsafe void gcroot_dtor(gcroot<DeleteItemDelegate>* handle) {
         IntPtr intPtr = new IntPtr(*((int*)handle));
         GCHandle gcHandle = GCHandle.FromIntPtr(intPtr);
         gcHandle.Free();
@@ -517,7 +521,7 @@ internal partial class Module1 {
     }
 
     [SecuritySafeCritical]
-    internal static unsafe NewItemDelegate km(bk* handle) {
+    internal static unsafe NewItemDelegate gcroot_get(gcroot<NewItemDelegate>* handle) {
         IntPtr intPtr = new IntPtr(*((int*)handle));
         GCHandle gcHandle = GCHandle.FromIntPtr(intPtr);
         return (NewItemDelegate)gcHandle.Target;
@@ -525,7 +529,7 @@ internal partial class Module1 {
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static unsafe void kn(bk* handle) {
+    internal static unsafe void gcroot_dtor(gcroot<NewItemDelegate>* handle) {
         IntPtr intPtr = new IntPtr(*((int*)handle));
         GCHandle gcHandle = GCHandle.FromIntPtr(intPtr);
         gcHandle.Free();
@@ -533,7 +537,7 @@ internal partial class Module1 {
     }
 
     [SecuritySafeCritical]
-    internal static unsafe TraceDelegate ko(bl* handle) {
+    internal static unsafe TraceDelegate gcroot_get(gcroot<TraceDelegate>* handle) {
         IntPtr intPtr = new IntPtr(*((int*)handle));
         GCHandle gcHandle = GCHandle.FromIntPtr(intPtr);
         return (TraceDelegate)gcHandle.Target;
@@ -541,7 +545,7 @@ internal partial class Module1 {
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static unsafe void kp(bl* handle) {
+    internal static unsafe void gcroot_dtor(gcroot<TraceDelegate>* handle) {
         IntPtr intPtr = new IntPtr(*((int*)handle));
         GCHandle gcHandle = GCHandle.FromIntPtr(intPtr);
         gcHandle.Free();
@@ -549,7 +553,7 @@ internal partial class Module1 {
     }
 
     [SecuritySafeCritical]
-    internal static unsafe NorreFen.EwsManager ks(bm* handle) {
+    internal static unsafe NorreFen.EwsManager gcroot_get(gcroot<NorreFen.EwsManager>* handle) {
         IntPtr intPtr = new IntPtr(*((int*)handle));
         GCHandle gcHandle = GCHandle.FromIntPtr(intPtr);
         return (NorreFen.EwsManager)gcHandle.Target;
@@ -557,7 +561,7 @@ internal partial class Module1 {
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static unsafe void kt(bm* handle) {
+    internal static unsafe void gcroot_dtor(gcroot<NorreFen.EwsManager>* handle) {
         IntPtr intPtr = new IntPtr(*((int*)handle));
         GCHandle gcHandle = GCHandle.FromIntPtr(intPtr);
         gcHandle.Free();
@@ -567,90 +571,90 @@ internal partial class Module1 {
     /// <summary>
     /// Replaces the delegate held by the handle. Passing the same instance does nothing. Otherwise
     /// the old target is disposed if it implements IDisposable, and then the same GCHandle is
-    /// pointed at the new one, so the handle value stored in native memory never changes. Each of
-    /// kv through lc follows the same rule.
+    /// pointed at the new one, so the handle value stored in native memory never changes. Each
+    /// auto_gcroot_reset overload follows the same rule.
     /// </summary>
-    internal static unsafe void ku(msclr.ax* handle, LostDelegate _new_ptr) {
-        if ((object)Module1.ke(((bg*)handle)) != (object)_new_ptr) {
-            if (Module1.ke(((bg*)handle)) != null) {
-                IDisposable disposable = (object)Module1.ke(((bg*)handle)) as IDisposable;
+    internal static unsafe void auto_gcroot_reset(msclr.auto_gcroot<LostDelegate>* handle, LostDelegate _new_ptr) {
+        if ((object)Module1.gcroot_get(((gcroot<LostDelegate>*)handle)) != (object)_new_ptr) {
+            if (Module1.gcroot_get(((gcroot<LostDelegate>*)handle)) != null) {
+                IDisposable disposable = (object)Module1.gcroot_get(((gcroot<LostDelegate>*)handle)) as IDisposable;
                 if (disposable != null) {
                     disposable.Dispose();
                 }
             }
-            Module1.ld(((bg*)handle), _new_ptr);
+            Module1.gcroot_assign(((gcroot<LostDelegate>*)handle), _new_ptr);
         }
     }
 
-    internal static unsafe void kv(msclr.ay* handle, ModifiedItemDelegate _new_ptr) {
-        if ((object)Module1.kg(((bh*)handle)) != (object)_new_ptr) {
-            if (Module1.kg(((bh*)handle)) != null) {
-                IDisposable disposable = (object)Module1.kg(((bh*)handle)) as IDisposable;
+    internal static unsafe void auto_gcroot_reset(msclr.auto_gcroot<ModifiedItemDelegate>* handle, ModifiedItemDelegate _new_ptr) {
+        if ((object)Module1.gcroot_get(((gcroot<ModifiedItemDelegate>*)handle)) != (object)_new_ptr) {
+            if (Module1.gcroot_get(((gcroot<ModifiedItemDelegate>*)handle)) != null) {
+                IDisposable disposable = (object)Module1.gcroot_get(((gcroot<ModifiedItemDelegate>*)handle)) as IDisposable;
                 if (disposable != null) {
                     disposable.Dispose();
                 }
             }
-            Module1.le(((bh*)handle), _new_ptr);
+            Module1.gcroot_assign(((gcroot<ModifiedItemDelegate>*)handle), _new_ptr);
         }
     }
 
-    internal static unsafe void kw(msclr.az* handle, ExcludeItemDelegate _new_ptr) {
-        if ((object)Module1.ki(((bi*)handle)) != (object)_new_ptr) {
-            if (Module1.ki(((bi*)handle)) != null) {
-                IDisposable disposable = (object)Module1.ki(((bi*)handle)) as IDisposable;
+    internal static unsafe void auto_gcroot_reset(msclr.auto_gcroot<ExcludeItemDelegate>* handle, ExcludeItemDelegate _new_ptr) {
+        if ((object)Module1.gcroot_get(((gcroot<ExcludeItemDelegate>*)handle)) != (object)_new_ptr) {
+            if (Module1.gcroot_get(((gcroot<ExcludeItemDelegate>*)handle)) != null) {
+                IDisposable disposable = (object)Module1.gcroot_get(((gcroot<ExcludeItemDelegate>*)handle)) as IDisposable;
                 if (disposable != null) {
                     disposable.Dispose();
                 }
             }
-            Module1.lf(((bi*)handle), _new_ptr);
+            Module1.gcroot_assign(((gcroot<ExcludeItemDelegate>*)handle), _new_ptr);
         }
     }
 
-    internal static unsafe void kx(msclr.ba* handle, DeleteItemDelegate _new_ptr) {
-        if ((object)Module1.kk(((bj*)handle)) != (object)_new_ptr) {
-            if (Module1.kk(((bj*)handle)) != null) {
-                IDisposable disposable = (object)Module1.kk(((bj*)handle)) as IDisposable;
+    internal static unsafe void auto_gcroot_reset(msclr.auto_gcroot<DeleteItemDelegate>* handle, DeleteItemDelegate _new_ptr) {
+        if ((object)Module1.gcroot_get(((gcroot<DeleteItemDelegate>*)handle)) != (object)_new_ptr) {
+            if (Module1.gcroot_get(((gcroot<DeleteItemDelegate>*)handle)) != null) {
+                IDisposable disposable = (object)Module1.gcroot_get(((gcroot<DeleteItemDelegate>*)handle)) as IDisposable;
                 if (disposable != null) {
                     disposable.Dispose();
                 }
             }
-            Module1.lg(((bj*)handle), _new_ptr);
+            Module1.gcroot_assign(((gcroot<DeleteItemDelegate>*)handle), _new_ptr);
         }
     }
 
-    internal static unsafe void ky(msclr.bb* handle, NewItemDelegate _new_ptr) {
-        if ((object)Module1.km(((bk*)handle)) != (object)_new_ptr) {
-            if (Module1.km(((bk*)handle)) != null) {
-                IDisposable disposable = (object)Module1.km(((bk*)handle)) as IDisposable;
+    internal static unsafe void auto_gcroot_reset(msclr.auto_gcroot<NewItemDelegate>* handle, NewItemDelegate _new_ptr) {
+        if ((object)Module1.gcroot_get(((gcroot<NewItemDelegate>*)handle)) != (object)_new_ptr) {
+            if (Module1.gcroot_get(((gcroot<NewItemDelegate>*)handle)) != null) {
+                IDisposable disposable = (object)Module1.gcroot_get(((gcroot<NewItemDelegate>*)handle)) as IDisposable;
                 if (disposable != null) {
                     disposable.Dispose();
                 }
             }
-            Module1.lh(((bk*)handle), _new_ptr);
+            Module1.gcroot_assign(((gcroot<NewItemDelegate>*)handle), _new_ptr);
         }
     }
 
-    internal static unsafe void kz(msclr.bc* handle, TraceDelegate _new_ptr) {
-        if ((object)Module1.ko(((bl*)handle)) != (object)_new_ptr) {
-            if (Module1.ko(((bl*)handle)) != null) {
-                IDisposable disposable = (object)Module1.ko(((bl*)handle)) as IDisposable;
+    internal static unsafe void auto_gcroot_reset(msclr.auto_gcroot<TraceDelegate>* handle, TraceDelegate _new_ptr) {
+        if ((object)Module1.gcroot_get(((gcroot<TraceDelegate>*)handle)) != (object)_new_ptr) {
+            if (Module1.gcroot_get(((gcroot<TraceDelegate>*)handle)) != null) {
+                IDisposable disposable = (object)Module1.gcroot_get(((gcroot<TraceDelegate>*)handle)) as IDisposable;
                 if (disposable != null) {
                     disposable.Dispose();
                 }
             }
-            Module1.li(((bl*)handle), _new_ptr);
+            Module1.gcroot_assign(((gcroot<TraceDelegate>*)handle), _new_ptr);
         }
     }
 
-    internal static unsafe void lc(msclr.bf* handle, NorreFen.EwsManager _new_ptr) {
-        if ((object)Module1.ks(((bm*)handle)) != (object)_new_ptr) {
-            if ((object)Module1.ks(((bm*)handle)) != null) {
-                IDisposable disposable = (object)Module1.ks(((bm*)handle)) as IDisposable;
+    internal static unsafe void auto_gcroot_reset(msclr.auto_gcroot<NorreFen.EwsManager>* handle, NorreFen.EwsManager _new_ptr) {
+        if ((object)Module1.gcroot_get(((gcroot<NorreFen.EwsManager>*)handle)) != (object)_new_ptr) {
+            if ((object)Module1.gcroot_get(((gcroot<NorreFen.EwsManager>*)handle)) != null) {
+                IDisposable disposable = (object)Module1.gcroot_get(((gcroot<NorreFen.EwsManager>*)handle)) as IDisposable;
                 if (disposable != null) {
                     disposable.Dispose();
                 }
             }
-            Module1.lj(((bm*)handle), _new_ptr);
+            Module1.gcroot_assign(((gcroot<NorreFen.EwsManager>*)handle), _new_ptr);
         }
     }
 
@@ -660,7 +664,7 @@ internal partial class Module1 {
     /// </summary>
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal static unsafe bg* ld(bg* handle, LostDelegate t) {
+    internal static unsafe gcroot<LostDelegate>* gcroot_assign(gcroot<LostDelegate>* handle, LostDelegate t) {
         IntPtr intPtr = new IntPtr(*((int*)handle));
         GCHandle gcHandle = GCHandle.FromIntPtr(intPtr);
         gcHandle.Target = (object)t;
@@ -669,7 +673,7 @@ internal partial class Module1 {
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal static unsafe bh* le(bh* handle, ModifiedItemDelegate t) {
+    internal static unsafe gcroot<ModifiedItemDelegate>* gcroot_assign(gcroot<ModifiedItemDelegate>* handle, ModifiedItemDelegate t) {
         IntPtr intPtr = new IntPtr(*((int*)handle));
         GCHandle gcHandle = GCHandle.FromIntPtr(intPtr);
         gcHandle.Target = (object)t;
@@ -678,7 +682,7 @@ internal partial class Module1 {
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal static unsafe bi* lf(bi* handle, ExcludeItemDelegate t) {
+    internal static unsafe gcroot<ExcludeItemDelegate>* gcroot_assign(gcroot<ExcludeItemDelegate>* handle, ExcludeItemDelegate t) {
         IntPtr intPtr = new IntPtr(*((int*)handle));
         GCHandle gcHandle = GCHandle.FromIntPtr(intPtr);
         gcHandle.Target = (object)t;
@@ -687,7 +691,7 @@ internal partial class Module1 {
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal static unsafe bj* lg(bj* handle, DeleteItemDelegate t) {
+    internal static unsafe gcroot<DeleteItemDelegate>* gcroot_assign(gcroot<DeleteItemDelegate>* handle, DeleteItemDelegate t) {
         IntPtr intPtr = new IntPtr(*((int*)handle));
         GCHandle gcHandle = GCHandle.FromIntPtr(intPtr);
         gcHandle.Target = (object)t;
@@ -696,7 +700,7 @@ internal partial class Module1 {
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal static unsafe bk* lh(bk* handle, NewItemDelegate t) {
+    internal static unsafe gcroot<NewItemDelegate>* gcroot_assign(gcroot<NewItemDelegate>* handle, NewItemDelegate t) {
         IntPtr intPtr = new IntPtr(*((int*)handle));
         GCHandle gcHandle = GCHandle.FromIntPtr(intPtr);
         gcHandle.Target = (object)t;
@@ -705,7 +709,7 @@ internal partial class Module1 {
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal static unsafe bl* li(bl* handle, TraceDelegate t) {
+    internal static unsafe gcroot<TraceDelegate>* gcroot_assign(gcroot<TraceDelegate>* handle, TraceDelegate t) {
         IntPtr intPtr = new IntPtr(*((int*)handle));
         GCHandle gcHandle = GCHandle.FromIntPtr(intPtr);
         gcHandle.Target = (object)t;
@@ -714,7 +718,7 @@ internal partial class Module1 {
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal static unsafe bm* lj(bm* handle, NorreFen.EwsManager t) {
+    internal static unsafe gcroot<NorreFen.EwsManager>* gcroot_assign(gcroot<NorreFen.EwsManager>* handle, NorreFen.EwsManager t) {
         IntPtr intPtr = new IntPtr(*((int*)handle));
         GCHandle gcHandle = GCHandle.FromIntPtr(intPtr);
         gcHandle.Target = (object)t;
@@ -725,24 +729,24 @@ internal partial class Module1 {
     /// Raised when cleanup after a load failure throws again. Both exceptions go into the thrown
     /// exception, and the nested one may be null when a non-CLS exception was caught.
     /// </summary>
-    internal static void md(Exception innerException, Exception nestedException) {
-        throw new d.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
+    internal static void ThrowNestedModuleLoadException(Exception innerException, Exception nestedException) {
+        throw new CrtImplementationDetails.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
     }
 
-    internal static void me(string errorMessage) {
-        throw new d.ModuleLoadException(errorMessage);
+    internal static void ThrowModuleLoadException(string errorMessage) {
+        throw new CrtImplementationDetails.ModuleLoadException(errorMessage);
     }
 
-    internal static void me(string errorMessage, Exception innerException) {
-        throw new d.ModuleLoadException(errorMessage, innerException);
+    internal static void ThrowModuleLoadException(string errorMessage, Exception innerException) {
+        throw new CrtImplementationDetails.ModuleLoadException(errorMessage, innerException);
     }
 
-    internal static void mf(EventHandler handler) {
-        d.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
+    internal static void RegisterModuleUninitializer(EventHandler handler) {
+        CrtImplementationDetails.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
     }
 
     [SecuritySafeCritical]
-    internal static unsafe Guid mg(_GUID* guid) {
+    internal static unsafe Guid FromGUID(_GUID* guid) {
         return new Guid((uint)(*((int*)guid)), *((ushort*)((byte*)guid + 4)), *((ushort*)((byte*)guid + 6)), *((byte*)guid + 8), *((byte*)guid + 9), *((byte*)guid + 10), *((byte*)guid + 11), *((byte*)guid + 12), *((byte*)guid + 13), *((byte*)guid + 14), *((byte*)guid + 15));
     }
 
@@ -756,7 +760,7 @@ internal partial class Module1 {
     }
 
     [SecuritySafeCritical]
-    internal static unsafe int mj(void* cookie) {
+    internal static unsafe int DoNothing(void* cookie) {
         // The call keeps nothing useful alive and the method always returns 0. Only its signature
         // appears to matter to whatever calls it.
         GC.KeepAlive(((object)2147483647));
@@ -765,21 +769,21 @@ internal partial class Module1 {
 
     [SecuritySafeCritical]
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool mm() {
-        return (Module1.mk() && !Module1.fv) || (Module1.ml() && !Module1.gc && Module1.__scrt_current_native_startup_state == default(__scrt_native_startup_state));
+    internal static bool NeedsInitialization() {
+        return (Module1.HasPerProcess() && !Module1.InitializedPerProcess) || (Module1.HasNative() && !Module1.InitializedNative && Module1.__scrt_current_native_startup_state == default(__scrt_native_startup_state));
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool mn() {
-        return Module1.ft;
+    internal static bool NeedsUninitialization() {
+        return Module1.Entered;
     }
 
     internal static void mp() {
-        Module1.fx = 0;
+        Module1.Initialized = 0;
     }
 
     internal static void mq() {
-        Module1.fr = 0;
+        Module1.Uninitialized = 0;
     }
 
     internal static void mr() {
@@ -787,140 +791,143 @@ internal partial class Module1 {
     }
 
     internal static void ms() {
-        Module1.gb = default(d.Progress);
+        Module1.gb = default(CrtImplementationDetails.Progress);
     }
 
     internal static void mt() {
-        Module1.fy = default(d.Progress);
+        Module1.fy = default(CrtImplementationDetails.Progress);
     }
 
     internal static void mu() {
-        Module1.fp = default(d.Progress);
+        Module1.fp = default(CrtImplementationDetails.Progress);
     }
 
     internal static void mv() {
-        Module1.fs = default(d.Progress);
+        Module1.fs = default(CrtImplementationDetails.Progress);
     }
 
     [SecuritySafeCritical]
-    internal static unsafe void mx(d.LanguageSupport* support) {
-        Module1.nm(((bu*)support), "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        Module1.mo();
+    internal static unsafe void InitializeDefaultAppDomain(CrtImplementationDetails.LanguageSupport* support) {
+        Module1.gcroot_assign(((gcroot<string>*)support), "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        Module1.InitializeDefaultDomain();
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static unsafe void nb(d.LanguageSupport* support) {
-        Module1.nm(((bu*)support), "The C++ module failed to load during registration for the unload events.\n");
-        Module1.mf(new EventHandler(Module1.ng));
+    internal static unsafe void InitializeUninitializer(CrtImplementationDetails.LanguageSupport* support) {
+        Module1.gcroot_assign(((gcroot<string>*)support), "The C++ module failed to load during registration for the unload events.\n");
+        Module1.RegisterModuleUninitializer(new EventHandler(Module1.DomainUnload));
     }
 
     [SecurityCritical]
-    internal static void nd() {
+    internal static void UninitializeAppDomain() {
         Module1._app_exit_callback();
     }
 
     [SecurityCritical]
-    internal static unsafe int ne(void* cookie) {
+    internal static unsafe int UninitializeDefaultDomain(void* cookie) {
         Module1._exit_callback();
-        Module1.fv = false;
-        if (Module1.fz) {
+        Module1.InitializedPerProcess = false;
+        if (Module1.InitializedNativeFromCCTOR) {
             Module1._cexit();
             Module1.__scrt_current_native_startup_state = default(__scrt_native_startup_state);
-            Module1.fz = false;
+            Module1.InitializedNativeFromCCTOR = false;
         }
-        Module1.gc = false;
+        Module1.InitializedNative = false;
         return 0;
     }
 
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     [PrePrepareMethod]
     [SecurityCritical]
-    internal static void ng(object sender, EventArgs e) {
+    internal static void DomainUnload(object sender, EventArgs e) {
         bool lastReference;
-        // Runs only when fx is nonzero, and the exchange on fr lets just one caller through even
-        // if several unload events fire. The shared count fw is decremented once, and nf runs only
-        // for the caller that takes it to zero, after nd.
-        if ((Module1.fx != 0) && (Interlocked.Exchange(ref Module1.fr, 1) == 0)) {
-            lastReference = Interlocked.Decrement(ref Module1.fw) == 0;
-            Module1.nd();
+        // Runs only when Initialized is nonzero, and the exchange on Uninitialized lets just one
+        // caller through even if several unload events fire. The shared count DomainCount is
+        // decremented once, and UninitializeDefaultDomain runs only for the caller that takes it to
+        // zero, after UninitializeAppDomain.
+        if ((Module1.Initialized != 0) && (Interlocked.Exchange(ref Module1.Uninitialized, 1) == 0)) {
+            lastReference = Interlocked.Decrement(ref Module1.DomainCount) == 0;
+            Module1.UninitializeAppDomain();
             if (lastReference) {
-                Module1.nf();
+                Module1.UninitializeDefaultDomain();
             }
         }
     }
 
     /// <summary>
-    /// Called on a failed load after fw has been incremented. It undoes that increment, then runs
-    /// nd, and runs nf as well only if this was the last reference. Any exception thrown during
-    /// this cleanup is wrapped together with the original one by md.
+    /// Called on a failed load after DomainCount has been incremented. It undoes that increment,
+    /// then runs UninitializeAppDomain, and runs UninitializeDefaultDomain as well only if this was
+    /// the last reference. Any exception thrown during this cleanup is wrapped together with the
+    /// original one by ThrowNestedModuleLoadException.
     /// </summary>
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static unsafe void nh(d.LanguageSupport* support, Exception innerException) {
+    internal static unsafe void Cleanup(CrtImplementationDetails.LanguageSupport* support, Exception innerException) {
         try {
-            if (Interlocked.Decrement(ref Module1.fw) == 0) {
-                Module1.nd();
-                Module1.nf();
+            if (Interlocked.Decrement(ref Module1.DomainCount) == 0) {
+                Module1.UninitializeAppDomain();
+                Module1.UninitializeDefaultDomain();
             } else {
-                Module1.nd();
+                Module1.UninitializeAppDomain();
             }
         } catch (Exception exception) {
-            Module1.md(innerException, exception);
+            Module1.ThrowNestedModuleLoadException(innerException, exception);
         } catch {
-            Module1.md(innerException, (Exception)null);
+            Module1.ThrowNestedModuleLoadException(innerException, (Exception)null);
         }
     }
 
     [SecurityCritical]
-    internal static unsafe d.LanguageSupport* ni(d.LanguageSupport* support) {
-        Module1.no(((bu*)support));
+    internal static unsafe CrtImplementationDetails.LanguageSupport* LanguageSupport_ctor(CrtImplementationDetails.LanguageSupport* support) {
+        Module1.gcroot_ctor(((gcroot<string>*)support));
         return support;
     }
 
     [SecurityCritical]
-    internal static unsafe void nj(d.LanguageSupport* support) {
-        Module1.nn(((bu*)support));
+    internal static unsafe void LanguageSupport_dtor(CrtImplementationDetails.LanguageSupport* support) {
+        Module1.gcroot_dtor(((gcroot<string>*)support));
     }
 
     /// <summary>
-    /// The increment of fw sits in an empty-try finally inside a constrained region, so it cannot
-    /// be split from setting the flag by an asynchronous abort. The catch blocks then undo the
-    /// increment only if it really happened.
+    /// The increment of DomainCount sits in an empty-try finally inside a constrained region, so it
+    /// cannot be split from setting the flag by an asynchronous abort. The catch blocks then undo
+    /// the increment only if it really happened.
     /// </summary>
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal static unsafe void nk(d.LanguageSupport* support) {
+    internal static unsafe void Initialize(CrtImplementationDetails.LanguageSupport* support) {
         bool incremented = false;
         RuntimeHelpers.PrepareConstrainedRegions();
         try {
-            // Stores the failure message first. If nc throws, me reports whatever message the
-            // handle holds at that point, which later steps may have replaced.
-            Module1.nm(((bu*)support), "The C++ module failed to load.\n");
+            // Stores the failure message first. If _Initialize throws, ThrowModuleLoadException
+            // reports whatever message the handle holds at that point, which later steps may have
+            // replaced.
+            Module1.gcroot_assign(((gcroot<string>*)support), "The C++ module failed to load.\n");
             RuntimeHelpers.PrepareConstrainedRegions();
             try {
             } finally {
-                Interlocked.Increment(ref Module1.fw);
+                Interlocked.Increment(ref Module1.DomainCount);
                 incremented = true;
             }
-            Module1.nc(support);
+            Module1._Initialize(support);
         } catch (Exception exception) {
             if (incremented) {
-                Module1.nh(support, exception);
+                Module1.Cleanup(support, exception);
             }
-            Module1.me(Module1.nl(((bu*)support)), exception);
+            Module1.ThrowModuleLoadException(Module1.gcroot_get(((gcroot<string>*)support)), exception);
         } catch {
             if (incremented) {
-                Module1.nh(support, (Exception)null);
+                Module1.Cleanup(support, (Exception)null);
             }
-            Module1.me(Module1.nl(((bu*)support)), (Exception)null);
+            Module1.ThrowModuleLoadException(Module1.gcroot_get(((gcroot<string>*)support)), (Exception)null);
         }
     }
 
     [SecuritySafeCritical]
-    internal static unsafe string nl(bu* handle) {
+    internal static unsafe string gcroot_get(gcroot<string>* handle) {
         IntPtr intPtr = new IntPtr(*((int*)handle));
         GCHandle gcHandle = GCHandle.FromIntPtr(intPtr);
         return (string)gcHandle.Target;
@@ -928,7 +935,7 @@ internal partial class Module1 {
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static unsafe bu* nm(bu* handle, string t) {
+    internal static unsafe gcroot<string>* gcroot_assign(gcroot<string>* handle, string t) {
         IntPtr intPtr = new IntPtr(*((int*)handle));
         GCHandle gcHandle = GCHandle.FromIntPtr(intPtr);
         gcHandle.Target = (object)t;
@@ -937,7 +944,7 @@ internal partial class Module1 {
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static unsafe void nn(bu* handle) {
+    internal static unsafe void gcroot_dtor(gcroot<string>* handle) {
         IntPtr intPtr = new IntPtr(*((int*)handle));
         GCHandle gcHandle = GCHandle.FromIntPtr(intPtr);
         gcHandle.Free();
@@ -946,24 +953,24 @@ internal partial class Module1 {
 
     /// <summary>
     /// Allocates a normal GCHandle with a null target and stores it as a 32-bit value in the native
-    /// field. nm sets the target later and nn frees the handle.
+    /// field. gcroot_assign sets the target later and gcroot_dtor frees the handle.
     /// </summary>
     [DebuggerStepThrough]
     [SecuritySafeCritical]
-    internal static unsafe bu* no(bu* handle) {
+    internal static unsafe gcroot<string>* gcroot_ctor(gcroot<string>* handle) {
         IntPtr value = GCHandle.ToIntPtr(GCHandle.Alloc((object)null));
         *((int*)handle) = (int)value.ToPointer();
         return handle;
     }
 
     /// <summary>
-    /// Returns the GCHandle stored in go, boxed, or null when go is not set.
+    /// Returns the GCHandle stored in _lock, boxed, or null when _lock is not set.
     /// </summary>
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static unsafe ValueType nq() {
-        if (Module1.go != null) {
-            IntPtr intPtr = new IntPtr(Module1.go);
+    internal static unsafe ValueType _lock_handle() {
+        if (Module1._lock != null) {
+            IntPtr intPtr = new IntPtr(Module1._lock);
             return (ValueType)GCHandle.FromIntPtr(intPtr);
         }
         return ((ValueType)null);
@@ -971,54 +978,55 @@ internal partial class Module1 {
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static unsafe void nr(object value) {
-        Module1.go = null;
-        Module1.ns(value);
+    internal static unsafe void _lock_Construct(object value) {
+        Module1._lock = null;
+        Module1._lock_Set(value);
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool nv() {
-        return Module1.nt() != null;
+    internal static bool _lock_IsInitialized() {
+        return Module1._lock_Get() != null;
     }
 
     /// <summary>
-    /// Reference count for the shared object. The first call creates the object and resets gp
-    /// before the increment, so the first caller leaves gp at 1. The matching nx releases the
-    /// object when the count falls back to 0, so every nw needs exactly one nx.
+    /// Reference count for the shared object. The first call creates the object and resets
+    /// _lock_ref_count before the increment, so the first caller leaves _lock_ref_count at 1. The
+    /// matching _lock_RemoveRef releases the object when the count falls back to 0, so every
+    /// _lock_AddRef needs exactly one _lock_RemoveRef.
     /// </summary>
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static void nw() {
-        if (!Module1.nv()) {
-            Module1.nr(((object)new Object()));
-            Module1.gp = 0;
+    internal static void _lock_AddRef() {
+        if (!Module1._lock_IsInitialized()) {
+            Module1._lock_Construct(((object)new Object()));
+            Module1._lock_ref_count = 0;
         }
-        Module1.gp = Module1.gp + 1;
+        Module1._lock_ref_count = Module1._lock_ref_count + 1;
     }
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal static void nx() {
-        Module1.gp = Module1.gp - 1;
-        if (Module1.gp == 0) {
-            Module1.nu();
+    internal static void _lock_RemoveRef() {
+        Module1._lock_ref_count = Module1._lock_ref_count - 1;
+        if (Module1._lock_ref_count == 0) {
+            Module1._lock_Destruct();
         }
     }
 
     [DebuggerStepThrough]
     [SecurityCritical]
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool ny() {
-        Module1.nw();
-        return Module1.nv();
+    internal static bool __alloc_global_lock() {
+        Module1._lock_AddRef();
+        return Module1._lock_IsInitialized();
     }
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal static void nz() {
-        Module1.nx();
+    internal static void __dealloc_global_lock() {
+        Module1._lock_RemoveRef();
     }
 
     /// <summary>
@@ -1032,11 +1040,11 @@ internal partial class Module1 {
         int result;
         // If the shared object could not be set up, nothing is allocated and 0 is returned, so the
         // caller sees a failure.
-        if (Module1.ny() == true) {
+        if (Module1.__alloc_global_lock() == true) {
             IntPtr intPtr = Marshal.AllocHGlobal(128);
-            Module1.gm = (delegate*<void>*)Module1.EncodePointer(intPtr.ToPointer());
-            Module1.gq = Module1.gm;
-            Module1.gn = 32U;
+            Module1.__onexitbegin_m = (delegate*<void>*)Module1.EncodePointer(intPtr.ToPointer());
+            Module1.__onexitend_m = Module1.__onexitbegin_m;
+            Module1.__exit_list_size = 32U;
             result = 1;
         } else {
             result = 0;
@@ -1048,8 +1056,9 @@ internal partial class Module1 {
     [DebuggerStepThrough]
     internal static unsafe int _initatexit_app_domain() {
         // This variant allocates the same 32-entry table per application domain. It returns 1 even
-        // when ny fails, and in that case the begin, end and size fields are left as they were.
-        if (Module1.ny() == true) {
+        // when __alloc_global_lock fails, and in that case the begin, end and size fields are left
+        // as they were.
+        if (Module1.__alloc_global_lock() == true) {
             IntPtr intPtr = Marshal.AllocHGlobal(128);
             Module1.__onexitbegin_app_domain = (delegate*<void>*)Module1.EncodePointer(intPtr.ToPointer());
             Module1.__onexitend_app_domain = Module1.__onexitbegin_app_domain;
@@ -1059,8 +1068,8 @@ internal partial class Module1 {
     }
 
     [DebuggerStepThrough]
-    internal static ModuleHandle oa() {
-        return typeof(d.ThisModule).Module.ModuleHandle;
+    internal static ModuleHandle ThisModule_Handle() {
+        return typeof(CrtImplementationDetails.ThisModule).Module.ModuleHandle;
     }
 
     /// <summary>
@@ -1069,7 +1078,7 @@ internal partial class Module1 {
     /// </summary>
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal static unsafe delegate*<void*> ob(delegate*<void*> methodToken) {
-        return (delegate*<void*>)Module1.oa().ResolveMethodHandle((int)methodToken).GetFunctionPointer().ToPointer();
+    internal static unsafe delegate*<void*> ThisModule_ResolveMethod(delegate*<void*> methodToken) {
+        return (delegate*<void*>)Module1.ThisModule_Handle().ResolveMethodHandle((int)methodToken).GetFunctionPointer().ToPointer();
     }
 }

@@ -19,7 +19,7 @@ unsafe class NewItemDelegate
         EwsProxy* proxy_ptr = m_proxy;
         if (proxy_ptr != null)
         {
-            Module1.jf(proxy_ptr, mxSysId, vmId, userId, username, exchangeId);
+            Module1.EwsProxy_callNew(proxy_ptr, mxSysId, vmId, userId, username, exchangeId);
         }
     }
 }

@@ -19,7 +19,7 @@ unsafe class TraceDelegate
         EwsProxy* proxy_ptr = m_proxy;
         if (proxy_ptr != null)
         {
-            Module1.jk(proxy_ptr, traceType, traceMessage);
+            Module1.EwsProxy_callLog(proxy_ptr, traceType, traceMessage);
         }
     }
 }

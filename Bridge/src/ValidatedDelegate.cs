@@ -19,7 +19,7 @@ unsafe class ValidatedDelegate
         EwsProxy* proxy_ptr = m_proxy;
         if (proxy_ptr != null)
         {
-            Module1.js(proxy_ptr, username);
+            Module1.EwsProxy_callValidated(proxy_ptr, username);
         }
     }
 }

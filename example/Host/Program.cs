@@ -25,18 +25,18 @@ internal static unsafe class Program
         if (args[0] == "ews")
         {
             s_bridge = (EwsBridge*)Marshal.AllocHGlobal(sizeof(EwsBridge));
-            var log = Callback<boost.u>();
-            var lost = Callback<boost.u>();
-            var created = Callback<boost.at>();
-            var modified = Callback<boost.au>();
-            var deleted = Callback<boost.v>();
-            var excluded = Callback<boost.v>();
-            boost.u.create(log, a => Console.WriteLine("log: " + Module1.mb(a)));
-            boost.u.create(lost, a => Lost(Module1.mb(a)));
-            boost.at.create(created, (a, b, c, d, e) => New(Module1.mb(a), Module1.mb(b), Module1.mb(c), Module1.mb(d), Module1.mb(e)));
-            boost.au.create(modified, (a, b, read) => Modified(Module1.mb(a), Module1.mb(b), read));
-            boost.v.create(deleted, (a, b) => Deleted(Module1.mb(a), Module1.mb(b)));
-            boost.v.create(excluded, (a, b) => Excluded(Module1.mb(a), Module1.mb(b)));
+            var log = Callback<boost.function1>();
+            var lost = Callback<boost.function1>();
+            var created = Callback<boost.function5>();
+            var modified = Callback<boost.function3>();
+            var deleted = Callback<boost.function2>();
+            var excluded = Callback<boost.function2>();
+            boost.function1.create(log, a => Console.WriteLine("log: " + Module1.marshal_as_String(a)));
+            boost.function1.create(lost, a => Lost(Module1.marshal_as_String(a)));
+            boost.function5.create(created, (a, b, c, d, e) => New(Module1.marshal_as_String(a), Module1.marshal_as_String(b), Module1.marshal_as_String(c), Module1.marshal_as_String(d), Module1.marshal_as_String(e)));
+            boost.function3.create(modified, (a, b, read) => Modified(Module1.marshal_as_String(a), Module1.marshal_as_String(b), read));
+            boost.function2.create(deleted, (a, b) => Deleted(Module1.marshal_as_String(a), Module1.marshal_as_String(b)));
+            boost.function2.create(excluded, (a, b) => Excluded(Module1.marshal_as_String(a), Module1.marshal_as_String(b)));
             Module1.hu(s_bridge, isOnline, S(args[2]), S(args[3]), S(args[4]), S(args[5]), S(args[6]), S(args[7]), S(args[8]),
                 log, created, modified, deleted, excluded, lost, int.Parse(args[9]));
         }
@@ -113,10 +113,10 @@ internal static unsafe class Program
                     var items = (ExchangeInfo*)Marshal.AllocHGlobal(Math.Max(1, pairs.Count) * sizeof(ExchangeInfo));
                     for (int i = 0; i < pairs.Count; i++)
                     {
-                        Module1.mc(&items[i].exchangeId, pairs[i].Id);
+                        Module1.marshal_as_basic_string(&items[i].exchangeId, pairs[i].Id);
                         items[i].read = pairs[i].Read;
                     }
-                    var vector = new std.av { _Myfirst = items, _Mylast = items + pairs.Count, _Myend = items + pairs.Count };
+                    var vector = new std.vector { _Myfirst = items, _Mylast = items + pairs.Count, _Myend = items + pairs.Count };
                     Module1.ic(s_bridge, S(Arg(1)), S(s_domain), &vector);
                 }
                 else s_graph.processChanges(Arg(1), new ArrayList(pairs.Select(p => new ExchangeInformation(p.Id, p.Read)).ToList()));
@@ -131,7 +131,7 @@ internal static unsafe class Program
     }
 
     private static T* Callback<T>() where T : unmanaged { return (T*)Marshal.AllocHGlobal(sizeof(T)); }
-    private static std.r* S(string value) { return Module1.mc((std.r*)Marshal.AllocHGlobal(sizeof(std.r)), value); }
+    private static std.basic_string* S(string value) { return Module1.marshal_as_basic_string((std.basic_string*)Marshal.AllocHGlobal(sizeof(std.basic_string)), value); }
 
     private static void New(string mxSysId, string vmId, string userId, string username, string id)
     {

@@ -5,9 +5,9 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace d
+namespace CrtImplementationDetails
 {
-    /// <summary>Holds the message of a load failure in a gcroot&lt;String^&gt; (bu) at offset 0.</summary>
+    /// <summary>Holds the message of a load failure in a gcroot&lt;String^&gt; at offset 0.</summary>
     internal struct LanguageSupport { internal int _handle; }
 
     internal enum Progress { NotStarted, Started, Finished }
@@ -48,47 +48,47 @@ internal struct _GUID { }
 
 internal partial class Module1
 {
-    internal static bool ft;    // module initialised
-    internal static bool fv;    // default domain initialised
-    internal static int fw;     // domains holding the module
-    internal static bool fz;    // the native start-up must be undone at exit
-    internal static bool gc;    // native start-up entered from managed code
-    internal static unsafe delegate*<void>* gm;   // process exit list: begin (encoded)
-    internal static unsafe delegate*<void>* gq;   // end
-    internal static uint gn;    // capacity
+    internal static bool Entered;                             // module initialised
+    internal static bool InitializedPerProcess;               // default domain initialised
+    internal static int DomainCount;                          // domains holding the module
+    internal static bool InitializedNativeFromCCTOR;          // the native start-up must be undone at exit
+    internal static bool InitializedNative;                   // native start-up entered from managed code
+    internal static unsafe delegate*<void>* __onexitbegin_m;  // process exit list: begin (encoded)
+    internal static unsafe delegate*<void>* __onexitend_m;    // end
+    internal static uint __exit_list_size;                    // capacity
     internal static uint __scrt_native_dllmain_reason;
     internal static __scrt_native_startup_state __scrt_current_native_startup_state;
 
-    internal static bool mk() { return AppDomain.CurrentDomain.IsDefaultAppDomain(); }
-    internal static bool ml() { return __scrt_current_native_startup_state != __scrt_native_startup_state.initialized; }
-    internal static void mo() { fv = true; }
+    internal static bool HasPerProcess() { return AppDomain.CurrentDomain.IsDefaultAppDomain(); }
+    internal static bool HasNative() { return __scrt_current_native_startup_state != __scrt_native_startup_state.initialized; }
+    internal static void InitializeDefaultDomain() { InitializedPerProcess = true; }
 
     /// <summary>Initialises the module in this domain and registers its tear-down.</summary>
-    internal static unsafe void nc(d.LanguageSupport* support)
+    internal static unsafe void _Initialize(CrtImplementationDetails.LanguageSupport* support)
     {
-        if (Module1.mm())
+        if (Module1.NeedsInitialization())
         {
-            Module1.mx(support);
+            Module1.InitializeDefaultAppDomain(support);
         }
-        Module1.nb(support);
-        Module1.ft = true;
+        Module1.InitializeUninitializer(support);
+        Module1.Entered = true;
     }
 
-    internal static void nf() { ft = false; }
+    internal static void UninitializeDefaultDomain() { Entered = false; }
 
-    internal static unsafe void ns(object value) { go = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer(); }
-    internal static object nt() { return nq() == null ? null : ((GCHandle)nq()).Target; }
+    internal static unsafe void _lock_Set(object value) { _lock = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer(); }
+    internal static object _lock_Get() { return _lock_handle() == null ? null : ((GCHandle)_lock_handle()).Target; }
 
-    internal static unsafe void nu()
+    internal static unsafe void _lock_Destruct()
     {
-        if (go != null)
+        if (_lock != null)
         {
-            GCHandle.FromIntPtr(new IntPtr(go)).Free();
-            go = null;
+            GCHandle.FromIntPtr(new IntPtr(_lock)).Free();
+            _lock = null;
         }
     }
 
-    internal static unsafe void _exit_callback() { RunExitList(ref gm, ref gq); }
+    internal static unsafe void _exit_callback() { RunExitList(ref __onexitbegin_m, ref __onexitend_m); }
     internal static unsafe void _app_exit_callback() { RunExitList(ref __onexitbegin_app_domain, ref __onexitend_app_domain); }
 
     /// <summary>Calls the registered functions, last first, then frees the list.</summary>
@@ -106,6 +106,6 @@ internal partial class Module1
         }
         Marshal.FreeHGlobal((IntPtr)first);
         begin = end = null;
-        Module1.nz();
+        Module1.__dealloc_global_lock();
     }
 }
