@@ -280,7 +280,7 @@ internal partial class Module1 {
             // marshal_as_String conversion throws, the raw memory is released here and the bridge
             // field is left untouched.
             if (!(constructed)) {
-                Module1.delete(((void*)ewsProxy), 232U);
+                Module1.delete(ewsProxy, 232U);
             }
         }
         *((EwsProxy**)bridge) = ptr;
@@ -296,7 +296,7 @@ internal partial class Module1 {
         EwsProxy* ewsProxy = *((EwsProxy**)bridge);
         if (ewsProxy != null) {
             Module1.EwsProxy_dtor(ewsProxy);
-            Module1.delete(((void*)ewsProxy), 232U);
+            Module1.delete(ewsProxy, 232U);
         }
     }
 
@@ -364,23 +364,23 @@ internal partial class Module1 {
     }
 
     internal static unsafe void function_dtor(boost.function1* callback) {
-        Module1.function_base_dtor(((boost.function1_base*)callback));
+        Module1.function_base_dtor((boost.function1_base*)callback);
     }
 
     internal static unsafe void function_dtor(boost.function2* callback) {
-        Module1.function_base_dtor(((boost.function2_base*)callback));
+        Module1.function_base_dtor((boost.function2_base*)callback);
     }
 
     internal static unsafe void function_dtor(boost.function5* callback) {
-        Module1.function_base_dtor(((boost.function5_base*)callback));
+        Module1.function_base_dtor((boost.function5_base*)callback);
     }
 
     internal static unsafe void function_dtor(boost.function3* callback) {
-        Module1.function_base_dtor(((boost.function3_base*)callback));
+        Module1.function_base_dtor((boost.function3_base*)callback);
     }
 
     internal static unsafe void EwsProxy_unsubscribeAllUsers(EwsProxy* proxy) {
-        Module1.gcroot_get(((gcroot<NorreFen.EwsManager>*)proxy)).unsubscribeAllUsers();
+        Module1.gcroot_get((gcroot<NorreFen.EwsManager>*)proxy).unsubscribeAllUsers();
     }
 
     /// <summary>
@@ -389,62 +389,38 @@ internal partial class Module1 {
     /// same for their own delegate types.
     /// </summary>
     internal static unsafe string auto_gcroot_safe_bool(msclr.auto_gcroot<LostDelegate>* handle) {
-        int notNull;
-        if (Module1.gcroot_get(((gcroot<LostDelegate>*)handle)) == null) {
-            notNull = 0;
-        } else {
-            notNull = 1;
+        if (Module1.gcroot_get((gcroot<LostDelegate>*)handle) == null) {
+            return msclr._detail_class._safe_false;
         }
-        if (notNull != 0) {
-            return msclr._detail_class._safe_true;
-        }
-        return msclr._detail_class._safe_false;
+        return msclr._detail_class._safe_true;
     }
 
     internal static unsafe string auto_gcroot_safe_bool(msclr.auto_gcroot<ModifiedItemDelegate>* handle) {
-        int notNull;
-        if (Module1.gcroot_get(((gcroot<ModifiedItemDelegate>*)handle)) == null) {
-            notNull = 0;
-        } else {
-            notNull = 1;
+        if (Module1.gcroot_get((gcroot<ModifiedItemDelegate>*)handle) == null) {
+            return msclr._detail_class._safe_false;
         }
-        if (notNull != 0) {
-            return msclr._detail_class._safe_true;
-        }
-        return msclr._detail_class._safe_false;
+        return msclr._detail_class._safe_true;
     }
 
     internal static unsafe string auto_gcroot_safe_bool(msclr.auto_gcroot<DeleteItemDelegate>* handle) {
-        int notNull;
-        if (Module1.gcroot_get(((gcroot<DeleteItemDelegate>*)handle)) == null) {
-            notNull = 0;
-        } else {
-            notNull = 1;
+        if (Module1.gcroot_get((gcroot<DeleteItemDelegate>*)handle) == null) {
+            return msclr._detail_class._safe_false;
         }
-        if (notNull != 0) {
-            return msclr._detail_class._safe_true;
-        }
-        return msclr._detail_class._safe_false;
+        return msclr._detail_class._safe_true;
     }
 
     internal static unsafe string auto_gcroot_safe_bool(msclr.auto_gcroot<NewItemDelegate>* handle) {
-        if (Module1.gcroot_get(((gcroot<NewItemDelegate>*)handle)) == null) {
+        if (Module1.gcroot_get((gcroot<NewItemDelegate>*)handle) == null) {
             return msclr._detail_class._safe_false;
         }
         return msclr._detail_class._safe_true;
     }
 
     internal static unsafe string auto_gcroot_safe_bool(msclr.auto_gcroot<TraceDelegate>* handle) {
-        int notNull;
-        if (Module1.gcroot_get(((gcroot<TraceDelegate>*)handle)) == null) {
-            notNull = 0;
-        } else {
-            notNull = 1;
+        if (Module1.gcroot_get((gcroot<TraceDelegate>*)handle) == null) {
+            return msclr._detail_class._safe_false;
         }
-        if (notNull != 0) {
-            return msclr._detail_class._safe_true;
-        }
-        return msclr._detail_class._safe_false;
+        return msclr._detail_class._safe_true;
     }
 
     /// <summary>
@@ -575,86 +551,86 @@ internal partial class Module1 {
     /// auto_gcroot_reset overload follows the same rule.
     /// </summary>
     internal static unsafe void auto_gcroot_reset(msclr.auto_gcroot<LostDelegate>* handle, LostDelegate _new_ptr) {
-        if ((object)Module1.gcroot_get(((gcroot<LostDelegate>*)handle)) != (object)_new_ptr) {
-            if (Module1.gcroot_get(((gcroot<LostDelegate>*)handle)) != null) {
-                IDisposable disposable = (object)Module1.gcroot_get(((gcroot<LostDelegate>*)handle)) as IDisposable;
+        if (Module1.gcroot_get((gcroot<LostDelegate>*)handle) != _new_ptr) {
+            if (Module1.gcroot_get((gcroot<LostDelegate>*)handle) != null) {
+                IDisposable disposable = Module1.gcroot_get((gcroot<LostDelegate>*)handle) as IDisposable;
                 if (disposable != null) {
                     disposable.Dispose();
                 }
             }
-            Module1.gcroot_assign(((gcroot<LostDelegate>*)handle), _new_ptr);
+            Module1.gcroot_assign((gcroot<LostDelegate>*)handle, _new_ptr);
         }
     }
 
     internal static unsafe void auto_gcroot_reset(msclr.auto_gcroot<ModifiedItemDelegate>* handle, ModifiedItemDelegate _new_ptr) {
-        if ((object)Module1.gcroot_get(((gcroot<ModifiedItemDelegate>*)handle)) != (object)_new_ptr) {
-            if (Module1.gcroot_get(((gcroot<ModifiedItemDelegate>*)handle)) != null) {
-                IDisposable disposable = (object)Module1.gcroot_get(((gcroot<ModifiedItemDelegate>*)handle)) as IDisposable;
+        if (Module1.gcroot_get((gcroot<ModifiedItemDelegate>*)handle) != _new_ptr) {
+            if (Module1.gcroot_get((gcroot<ModifiedItemDelegate>*)handle) != null) {
+                IDisposable disposable = Module1.gcroot_get((gcroot<ModifiedItemDelegate>*)handle) as IDisposable;
                 if (disposable != null) {
                     disposable.Dispose();
                 }
             }
-            Module1.gcroot_assign(((gcroot<ModifiedItemDelegate>*)handle), _new_ptr);
+            Module1.gcroot_assign((gcroot<ModifiedItemDelegate>*)handle, _new_ptr);
         }
     }
 
     internal static unsafe void auto_gcroot_reset(msclr.auto_gcroot<ExcludeItemDelegate>* handle, ExcludeItemDelegate _new_ptr) {
-        if ((object)Module1.gcroot_get(((gcroot<ExcludeItemDelegate>*)handle)) != (object)_new_ptr) {
-            if (Module1.gcroot_get(((gcroot<ExcludeItemDelegate>*)handle)) != null) {
-                IDisposable disposable = (object)Module1.gcroot_get(((gcroot<ExcludeItemDelegate>*)handle)) as IDisposable;
+        if (Module1.gcroot_get((gcroot<ExcludeItemDelegate>*)handle) != _new_ptr) {
+            if (Module1.gcroot_get((gcroot<ExcludeItemDelegate>*)handle) != null) {
+                IDisposable disposable = Module1.gcroot_get((gcroot<ExcludeItemDelegate>*)handle) as IDisposable;
                 if (disposable != null) {
                     disposable.Dispose();
                 }
             }
-            Module1.gcroot_assign(((gcroot<ExcludeItemDelegate>*)handle), _new_ptr);
+            Module1.gcroot_assign((gcroot<ExcludeItemDelegate>*)handle, _new_ptr);
         }
     }
 
     internal static unsafe void auto_gcroot_reset(msclr.auto_gcroot<DeleteItemDelegate>* handle, DeleteItemDelegate _new_ptr) {
-        if ((object)Module1.gcroot_get(((gcroot<DeleteItemDelegate>*)handle)) != (object)_new_ptr) {
-            if (Module1.gcroot_get(((gcroot<DeleteItemDelegate>*)handle)) != null) {
-                IDisposable disposable = (object)Module1.gcroot_get(((gcroot<DeleteItemDelegate>*)handle)) as IDisposable;
+        if (Module1.gcroot_get((gcroot<DeleteItemDelegate>*)handle) != _new_ptr) {
+            if (Module1.gcroot_get((gcroot<DeleteItemDelegate>*)handle) != null) {
+                IDisposable disposable = Module1.gcroot_get((gcroot<DeleteItemDelegate>*)handle) as IDisposable;
                 if (disposable != null) {
                     disposable.Dispose();
                 }
             }
-            Module1.gcroot_assign(((gcroot<DeleteItemDelegate>*)handle), _new_ptr);
+            Module1.gcroot_assign((gcroot<DeleteItemDelegate>*)handle, _new_ptr);
         }
     }
 
     internal static unsafe void auto_gcroot_reset(msclr.auto_gcroot<NewItemDelegate>* handle, NewItemDelegate _new_ptr) {
-        if ((object)Module1.gcroot_get(((gcroot<NewItemDelegate>*)handle)) != (object)_new_ptr) {
-            if (Module1.gcroot_get(((gcroot<NewItemDelegate>*)handle)) != null) {
-                IDisposable disposable = (object)Module1.gcroot_get(((gcroot<NewItemDelegate>*)handle)) as IDisposable;
+        if (Module1.gcroot_get((gcroot<NewItemDelegate>*)handle) != _new_ptr) {
+            if (Module1.gcroot_get((gcroot<NewItemDelegate>*)handle) != null) {
+                IDisposable disposable = Module1.gcroot_get((gcroot<NewItemDelegate>*)handle) as IDisposable;
                 if (disposable != null) {
                     disposable.Dispose();
                 }
             }
-            Module1.gcroot_assign(((gcroot<NewItemDelegate>*)handle), _new_ptr);
+            Module1.gcroot_assign((gcroot<NewItemDelegate>*)handle, _new_ptr);
         }
     }
 
     internal static unsafe void auto_gcroot_reset(msclr.auto_gcroot<TraceDelegate>* handle, TraceDelegate _new_ptr) {
-        if ((object)Module1.gcroot_get(((gcroot<TraceDelegate>*)handle)) != (object)_new_ptr) {
-            if (Module1.gcroot_get(((gcroot<TraceDelegate>*)handle)) != null) {
-                IDisposable disposable = (object)Module1.gcroot_get(((gcroot<TraceDelegate>*)handle)) as IDisposable;
+        if (Module1.gcroot_get((gcroot<TraceDelegate>*)handle) != _new_ptr) {
+            if (Module1.gcroot_get((gcroot<TraceDelegate>*)handle) != null) {
+                IDisposable disposable = Module1.gcroot_get((gcroot<TraceDelegate>*)handle) as IDisposable;
                 if (disposable != null) {
                     disposable.Dispose();
                 }
             }
-            Module1.gcroot_assign(((gcroot<TraceDelegate>*)handle), _new_ptr);
+            Module1.gcroot_assign((gcroot<TraceDelegate>*)handle, _new_ptr);
         }
     }
 
     internal static unsafe void auto_gcroot_reset(msclr.auto_gcroot<NorreFen.EwsManager>* handle, NorreFen.EwsManager _new_ptr) {
-        if ((object)Module1.gcroot_get(((gcroot<NorreFen.EwsManager>*)handle)) != (object)_new_ptr) {
-            if ((object)Module1.gcroot_get(((gcroot<NorreFen.EwsManager>*)handle)) != null) {
-                IDisposable disposable = (object)Module1.gcroot_get(((gcroot<NorreFen.EwsManager>*)handle)) as IDisposable;
+        if (Module1.gcroot_get((gcroot<NorreFen.EwsManager>*)handle) != _new_ptr) {
+            if (Module1.gcroot_get((gcroot<NorreFen.EwsManager>*)handle) != null) {
+                IDisposable disposable = Module1.gcroot_get((gcroot<NorreFen.EwsManager>*)handle) as IDisposable;
                 if (disposable != null) {
                     disposable.Dispose();
                 }
             }
-            Module1.gcroot_assign(((gcroot<NorreFen.EwsManager>*)handle), _new_ptr);
+            Module1.gcroot_assign((gcroot<NorreFen.EwsManager>*)handle, _new_ptr);
         }
     }
 
@@ -667,7 +643,7 @@ internal partial class Module1 {
     internal static unsafe gcroot<LostDelegate>* gcroot_assign(gcroot<LostDelegate>* handle, LostDelegate t) {
         IntPtr intPtr = new IntPtr(*((int*)handle));
         GCHandle gcHandle = GCHandle.FromIntPtr(intPtr);
-        gcHandle.Target = (object)t;
+        gcHandle.Target = t;
         return handle;
     }
 
@@ -676,7 +652,7 @@ internal partial class Module1 {
     internal static unsafe gcroot<ModifiedItemDelegate>* gcroot_assign(gcroot<ModifiedItemDelegate>* handle, ModifiedItemDelegate t) {
         IntPtr intPtr = new IntPtr(*((int*)handle));
         GCHandle gcHandle = GCHandle.FromIntPtr(intPtr);
-        gcHandle.Target = (object)t;
+        gcHandle.Target = t;
         return handle;
     }
 
@@ -685,7 +661,7 @@ internal partial class Module1 {
     internal static unsafe gcroot<ExcludeItemDelegate>* gcroot_assign(gcroot<ExcludeItemDelegate>* handle, ExcludeItemDelegate t) {
         IntPtr intPtr = new IntPtr(*((int*)handle));
         GCHandle gcHandle = GCHandle.FromIntPtr(intPtr);
-        gcHandle.Target = (object)t;
+        gcHandle.Target = t;
         return handle;
     }
 
@@ -694,7 +670,7 @@ internal partial class Module1 {
     internal static unsafe gcroot<DeleteItemDelegate>* gcroot_assign(gcroot<DeleteItemDelegate>* handle, DeleteItemDelegate t) {
         IntPtr intPtr = new IntPtr(*((int*)handle));
         GCHandle gcHandle = GCHandle.FromIntPtr(intPtr);
-        gcHandle.Target = (object)t;
+        gcHandle.Target = t;
         return handle;
     }
 
@@ -703,7 +679,7 @@ internal partial class Module1 {
     internal static unsafe gcroot<NewItemDelegate>* gcroot_assign(gcroot<NewItemDelegate>* handle, NewItemDelegate t) {
         IntPtr intPtr = new IntPtr(*((int*)handle));
         GCHandle gcHandle = GCHandle.FromIntPtr(intPtr);
-        gcHandle.Target = (object)t;
+        gcHandle.Target = t;
         return handle;
     }
 
@@ -712,7 +688,7 @@ internal partial class Module1 {
     internal static unsafe gcroot<TraceDelegate>* gcroot_assign(gcroot<TraceDelegate>* handle, TraceDelegate t) {
         IntPtr intPtr = new IntPtr(*((int*)handle));
         GCHandle gcHandle = GCHandle.FromIntPtr(intPtr);
-        gcHandle.Target = (object)t;
+        gcHandle.Target = t;
         return handle;
     }
 
@@ -721,7 +697,7 @@ internal partial class Module1 {
     internal static unsafe gcroot<NorreFen.EwsManager>* gcroot_assign(gcroot<NorreFen.EwsManager>* handle, NorreFen.EwsManager t) {
         IntPtr intPtr = new IntPtr(*((int*)handle));
         GCHandle gcHandle = GCHandle.FromIntPtr(intPtr);
-        gcHandle.Target = (object)t;
+        gcHandle.Target = t;
         return handle;
     }
 
@@ -763,7 +739,7 @@ internal partial class Module1 {
     internal static unsafe int DoNothing(void* cookie) {
         // The call keeps nothing useful alive and the method always returns 0. Only its signature
         // appears to matter to whatever calls it.
-        GC.KeepAlive(((object)2147483647));
+        GC.KeepAlive(int.MaxValue);
         return 0;
     }
 
@@ -808,14 +784,14 @@ internal partial class Module1 {
 
     [SecuritySafeCritical]
     internal static unsafe void InitializeDefaultAppDomain(CrtImplementationDetails.LanguageSupport* support) {
-        Module1.gcroot_assign(((gcroot<string>*)support), "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        Module1.gcroot_assign((gcroot<string>*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
         Module1.InitializeDefaultDomain();
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
     internal static unsafe void InitializeUninitializer(CrtImplementationDetails.LanguageSupport* support) {
-        Module1.gcroot_assign(((gcroot<string>*)support), "The C++ module failed to load during registration for the unload events.\n");
+        Module1.gcroot_assign((gcroot<string>*)support, "The C++ module failed to load during registration for the unload events.\n");
         Module1.RegisterModuleUninitializer(new EventHandler(Module1.DomainUnload));
     }
 
@@ -875,19 +851,19 @@ internal partial class Module1 {
         } catch (Exception exception) {
             Module1.ThrowNestedModuleLoadException(innerException, exception);
         } catch {
-            Module1.ThrowNestedModuleLoadException(innerException, (Exception)null);
+            Module1.ThrowNestedModuleLoadException(innerException, null);
         }
     }
 
     [SecurityCritical]
     internal static unsafe CrtImplementationDetails.LanguageSupport* LanguageSupport_ctor(CrtImplementationDetails.LanguageSupport* support) {
-        Module1.gcroot_ctor(((gcroot<string>*)support));
+        Module1.gcroot_ctor((gcroot<string>*)support);
         return support;
     }
 
     [SecurityCritical]
     internal static unsafe void LanguageSupport_dtor(CrtImplementationDetails.LanguageSupport* support) {
-        Module1.gcroot_dtor(((gcroot<string>*)support));
+        Module1.gcroot_dtor((gcroot<string>*)support);
     }
 
     /// <summary>
@@ -905,7 +881,7 @@ internal partial class Module1 {
             // Stores the failure message first. If _Initialize throws, ThrowModuleLoadException
             // reports whatever message the handle holds at that point, which later steps may have
             // replaced.
-            Module1.gcroot_assign(((gcroot<string>*)support), "The C++ module failed to load.\n");
+            Module1.gcroot_assign((gcroot<string>*)support, "The C++ module failed to load.\n");
             RuntimeHelpers.PrepareConstrainedRegions();
             try {
             } finally {
@@ -917,12 +893,12 @@ internal partial class Module1 {
             if (incremented) {
                 Module1.Cleanup(support, exception);
             }
-            Module1.ThrowModuleLoadException(Module1.gcroot_get(((gcroot<string>*)support)), exception);
+            Module1.ThrowModuleLoadException(Module1.gcroot_get((gcroot<string>*)support), exception);
         } catch {
             if (incremented) {
-                Module1.Cleanup(support, (Exception)null);
+                Module1.Cleanup(support, null);
             }
-            Module1.ThrowModuleLoadException(Module1.gcroot_get(((gcroot<string>*)support)), (Exception)null);
+            Module1.ThrowModuleLoadException(Module1.gcroot_get((gcroot<string>*)support), null);
         }
     }
 
@@ -938,7 +914,7 @@ internal partial class Module1 {
     internal static unsafe gcroot<string>* gcroot_assign(gcroot<string>* handle, string t) {
         IntPtr intPtr = new IntPtr(*((int*)handle));
         GCHandle gcHandle = GCHandle.FromIntPtr(intPtr);
-        gcHandle.Target = (object)t;
+        gcHandle.Target = t;
         return handle;
     }
 
@@ -958,7 +934,7 @@ internal partial class Module1 {
     [DebuggerStepThrough]
     [SecuritySafeCritical]
     internal static unsafe gcroot<string>* gcroot_ctor(gcroot<string>* handle) {
-        IntPtr value = GCHandle.ToIntPtr(GCHandle.Alloc((object)null));
+        IntPtr value = GCHandle.ToIntPtr(GCHandle.Alloc(null));
         *((int*)handle) = (int)value.ToPointer();
         return handle;
     }
@@ -971,9 +947,9 @@ internal partial class Module1 {
     internal static unsafe ValueType _lock_handle() {
         if (Module1._lock != null) {
             IntPtr intPtr = new IntPtr(Module1._lock);
-            return (ValueType)GCHandle.FromIntPtr(intPtr);
+            return GCHandle.FromIntPtr(intPtr);
         }
-        return ((ValueType)null);
+        return null;
     }
 
     [SecurityCritical]
@@ -1000,7 +976,7 @@ internal partial class Module1 {
     [DebuggerStepThrough]
     internal static void _lock_AddRef() {
         if (!Module1._lock_IsInitialized()) {
-            Module1._lock_Construct(((object)new Object()));
+            Module1._lock_Construct(new Object());
             Module1._lock_ref_count = 0;
         }
         Module1._lock_ref_count = Module1._lock_ref_count + 1;

@@ -332,7 +332,7 @@ namespace NorreFen
 
                     string subVal = "Voicemail";
                     // Any type other than Fax, including UndefRec, gets the voicemail subject.
-                    if ((int)itemType == (int)eItemType.Fax)
+                    if (itemType == (int)eItemType.Fax)
                         subVal = "Fax";
                     email.Subject = subVal + " from " + from;
 
